@@ -4,7 +4,7 @@ using BoneLib;
 
 namespace ImpactBlackout
 {
-    internal readonly record struct BlackoutFrame(
+    internal record struct BlackoutFrame(
         float BlackAlpha,
         float VeilGray,
         float TunnelAlpha,
@@ -17,7 +17,7 @@ namespace ImpactBlackout
         float HeartMuffle)
     {
         /// <summary>
-        /// Breathing, pulse and spatter are init-only extras outside the constructor, so Clear
+        /// Breathing, pulse and spatter are settable extras outside the constructor, so Clear
         /// leaves them at zero.
         /// </summary>
         public static readonly BlackoutFrame Clear = new(
@@ -38,9 +38,9 @@ namespace ImpactBlackout
         public const float OpenRadius = 1.65f;
         public const float PinholeRadius = 0.022f;
 
-        public float BreathingGain { get; init; }
-        public float BreathingRate { get; init; }
-        public float PulseThrob { get; init; }
-        public float BloodSpatter { get; init; }
+        public float BreathingGain { get; set; }
+        public float BreathingRate { get; set; }
+        public float PulseThrob { get; set; }
+        public float BloodSpatter { get; set; }
     }
 }

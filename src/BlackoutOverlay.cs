@@ -216,7 +216,7 @@ internal sealed class BlackoutOverlay
 		return UnityLifetime.IsAlive(shader) && shader!.isSupported ? shader : null;
 	}
 
-	private static void SetLayer(GameObject? quad, Material? material, float tint, float alpha, ref float last, bool tintChanged = false) => SetLayer(quad,material,new(tint,tint,tint),alpha,ref last,tintChanged);
+	private static void SetLayer(GameObject? quad, Material? material, float tint, float alpha, ref float last, bool tintChanged = false) => SetLayer(quad,material,new Color(tint,tint,tint),alpha,ref last,tintChanged);
 	private static void SetLayer(GameObject? quad, Material? material, Color tint, float alpha, ref float last, bool tintChanged = false)
 	{
 		// Alpha at or below .001 snaps to zero so the quad is hidden.

@@ -158,7 +158,7 @@ public sealed class Main : MelonMod
                 _trauma.Land(motion.Landing, _preferences, leg);
             }
             // Dragging comes from the biomechanics and must be set before Tick reads the motion.
-            motion.Dragging = _biomechanics.CrawlPulling;
+            motion = motion with { Dragging = _biomechanics.CrawlPulling };
             // Trauma ticks with the breath frame from the latest OnUpdate, because breathing
             // advances per frame, not per fixed step.
             _trauma.Tick(dt, _breathFrame, motion, _controller.Frame, _controller.WakeSerial,
@@ -176,7 +176,7 @@ public sealed class Main : MelonMod
                 // queued, and because HasCollapse is then true the impact blackout is held back as
                 // well.
                 float trauma = _eyeCanPresent ? _trauma.ConsumeCollapse(out catastrophic) : 0f;
-                if (trauma > 0f) _controller.StartTrauma(now, trauma, _preferences, clinicalFrame: true, fatal: false, catastrophic);
+                if (trauma > 0f) _controller.StartTrauma(now, trauma, _preferences, allowMotorCollapse: true, forcePhysical: false, cumulative: catastrophic);
                 else if (start && !_trauma.HasCollapse) TriggerBlackout(sampledSeverity, test: false);
             }
             // Read the collapse motor again instead of reusing the one from the top of the step,
@@ -305,7 +305,7 @@ public sealed class Main : MelonMod
             live && !HasPending && !_breath.IsPreview, drain, _trauma.Stabilization.Active);
         BlackoutFrame frame = ComposeFrame(now, traumaFrame);
         WakeAudioFrame wake = _transients.TickWake(now, _controller.MotorWakeSerial, _controller.WakeAge, _preferences.WakeAudio,
-            _controller.Stage is BlackoutStage.Clear or BlackoutStage.Waking or BlackoutStage.Recovering);
+            _controller.Stage is BlackoutStage.Clear or BlackoutStage.Groggy);
         if (wake.Active)
         {
             // While the wake sequence plays, it overrides the composed frame. The heart rate comes
@@ -614,9 +614,9 @@ public sealed class Main : MelonMod
         {
             if (_preferences!.AvatarWounds)
             {
-                _avatarWounds.Mark(_trauma.Wounds, bloody: false);
-                _avatarWounds.Mark(_trauma.BloodyWounds, bloody: true);
-                _avatarWounds.Present(shown: true, _stainAssets);
+                _avatarWounds.Mark(_trauma.Wounds, blood: false);
+                _avatarWounds.Mark(_trauma.BloodyWounds, blood: true);
+                _avatarWounds.Present(visible: true, _stainAssets);
             }
             if (_preferences.FloorBlood && _preferences.Blood)
                 _floorBlood.Tick(now, _trauma.Blood.BleedRate, _biomechanics.CrawlPulling,
@@ -818,7 +818,7 @@ public sealed class Main : MelonMod
             {
                 // Wait for a clean controller before starting the collapse preview.
                 if (!_controller.CanStart(now) || _biomechanics.IsLimp || !IsCurrentRig()) return;
-                _controller.StartTrauma(now, 10f, _preferences, clinicalFrame: true, fatal: true, catastrophic: false);
+                _controller.StartTrauma(now, 10f, _preferences, allowMotorCollapse: true, forcePhysical: true, cumulative: false);
             }
             else _trauma.Preview(traumaTest, _eye!.transform.position, _preferences);
             LoggerInstance.Msg($"Started the {traumaTest} injury preview.");
@@ -834,7 +834,7 @@ public sealed class Main : MelonMod
             case Preview.Hypoxia: _controller.Reset(); _breath.StartPreview(); break;
             case Preview.Faint: _controller.StartFaint(now); break;
             case Preview.HeadRush: _controller.StartHeadRush(now); break;
-            default: _controller.Start(now, _pendingSeverity ?? 0f, _preferences, clinicalFrame: true); break;
+            default: _controller.Start(now, _pendingSeverity ?? 0f, _preferences, allowMotorCollapse: true); break;
         }
         if (_pendingTest) LoggerInstance.Msg("Started the requested blackout preview.");
         ClearPending();
