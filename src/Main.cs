@@ -14,6 +14,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
 
+[assembly: MelonInfo(typeof(ImpactBlackout.Main), "Impact Blackout", "1.0.0", "ImpactBlackout")]
+
 namespace ImpactBlackout;
 
 /// <summary>

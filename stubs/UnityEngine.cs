@@ -20,7 +20,7 @@ namespace UnityEngine
     public class Object : Il2CppObjectBase
     {
         private static int _nextId;
-        private readonly int _id = System.Threading.Interlocked.Increment(ref _nextId);
+        private int _id = System.Threading.Interlocked.Increment(ref _nextId);
         /// <summary>True once Destroy ran; the engine's == then treats the object as null.</summary>
         public bool Destroyed { get; internal set; }
         public string name { get; set; } = "";
@@ -34,7 +34,16 @@ namespace UnityEngine
         }
         internal virtual void OnDestroyed() { }
         public static T Instantiate<T>(T original) where T : Object => (T)original.Clone();
-        internal virtual Object Clone() => (Object)MemberwiseClone();
+        public static T[] FindObjectsOfType<T>() where T : Object
+            => GameObject.Live.SelectMany(g => g.Components).OfType<T>().Concat(GameObject.Live.OfType<T>()).ToArray();
+        /// <summary>The host's scene reset: drops every live object.</summary>
+        public static void DestroyAll() { foreach (var g in GameObject.Live.ToArray()) Destroy(g); }
+        internal virtual Object Clone()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy._id = System.Threading.Interlocked.Increment(ref _nextId);
+            return copy;
+        }
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.Destroyed, bNull = b is null || b.Destroyed;
@@ -52,7 +61,9 @@ namespace UnityEngine
         private readonly List<Component> _components = new();
         private bool _active = true;
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) { this.name = name; transform = new Transform(); Attach(transform); }
+        public GameObject(string name) { this.name = name; transform = new Transform(); Attach(transform); Live.Add(this); }
+        /// <summary>Every object not yet destroyed, for the host's scene queries.</summary>
+        internal static readonly List<GameObject> Live = new();
         public Transform transform { get; }
         public int layer { get; set; }
         public bool activeSelf => _active;
@@ -82,6 +93,7 @@ namespace UnityEngine
         }
         internal override void OnDestroyed()
         {
+            Live.Remove(this);
             foreach (var c in _components.ToArray()) Destroy(c);
             foreach (var child in transform.Children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null);

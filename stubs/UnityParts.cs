@@ -325,9 +325,12 @@ namespace UnityEngine
         public bool bypassEffects { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public int priority { get; set; } = 128;
-        public bool isPlaying { get; set; }
+        private double _endsAt;
+        /// <summary>A clip that does not loop stops by itself once it has played through.</summary>
+        public bool isPlaying { get => _playing && (loop || Time.realtimeSinceStartupAsDouble < _endsAt); set => _playing = value; }
+        private bool _playing;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public void Play() { isPlaying = clip is not null; if (isPlaying) Log.Add($"{clip.name} at {volume:F2}{(loop ? " (loop)" : "")}"); }
+        public void Play() { isPlaying = clip is not null; _endsAt = Time.realtimeSinceStartupAsDouble + (clip?.length ?? 0f) / Math.Max(.01f, pitch); if (isPlaying) Log.Add($"{clip.name} at {volume:F2}{(loop ? " (loop)" : "")}"); }
         public void PlayOneShot(AudioClip shot, float volumeScale = 1f) { if (shot is not null) Log.Add($"{shot.name} one-shot at {volume * volumeScale:F2}"); }
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
