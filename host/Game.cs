@@ -38,7 +38,7 @@ public sealed class Game
         InputDevices.Clear(); InputDevices.Impulses.Clear();
         Time.realtimeSinceStartupAsDouble = Time.fixedTimeAsDouble = 10d; Time.timeScale = 1f;
         Application.isFocused = true; AudioListener.pause = false;
-        MelonPreferences.FilePath = preferencesFile;
+        MelonPreferences.FilePath = preferencesFile; MelonPreferences.Clear();
         MelonLogger.Sink = line => { Log.Add(line); Console.WriteLine(line); };
         Page.CreateRoot();
         var floor = new GameObject("Floor");
@@ -135,14 +135,14 @@ public sealed class Game
         physics.kneePelvisJoint = physics.rbKnee.GetComponent<ConfigurableJoint>(); physics._feetKneeJoint = physics.rbFeet.GetComponent<ConfigurableJoint>();
         physics._kneePelServo = ServoOf(physics.rbKnee); physics._kneeHeadServo = ServoOf(physics.rbKnee); physics._kneeChestServo = ServoOf(physics.rbKnee);
         physics._collisionCollectors = new Il2CppReferenceArray<CollisionCollector>(_bodies.Select(b => b.Collector).ToArray());
-        foreach (var (part, body) in new[] {
-            (PlayerDamageReceiver.BodyPart.HeadMouth, torso.rbHead), (PlayerDamageReceiver.BodyPart.ChestSpine, torso.rbChest),
-            (PlayerDamageReceiver.BodyPart.Pelvis, torso.rbPelvis), (PlayerDamageReceiver.BodyPart.ArmUpperL, physics.leftHand.physHand.rbUpper),
-            (PlayerDamageReceiver.BodyPart.ArmUpperR, physics.rightHand.physHand.rbUpper), (PlayerDamageReceiver.BodyPart.LegUpperL, physics.legLf.rbUpper),
-            (PlayerDamageReceiver.BodyPart.LegUpperR, physics.legRt.rbUpper) })
+        foreach (var (name, part, body) in new[] {
+            ("head", PlayerDamageReceiver.BodyPart.HeadMouth, torso.rbHead), ("chest", PlayerDamageReceiver.BodyPart.ChestSpine, torso.rbChest),
+            ("pelvis", PlayerDamageReceiver.BodyPart.Pelvis, torso.rbPelvis), ("leftarm", PlayerDamageReceiver.BodyPart.ArmUpperL, physics.leftHand.physHand.rbUpper),
+            ("rightarm", PlayerDamageReceiver.BodyPart.ArmUpperR, physics.rightHand.physHand.rbUpper), ("leftleg", PlayerDamageReceiver.BodyPart.LegUpperL, physics.legLf.rbUpper),
+            ("rightleg", PlayerDamageReceiver.BodyPart.LegUpperR, physics.legRt.rbUpper) })
         {
             var receiver = body.gameObject.AddComponent<PlayerDamageReceiver>(); receiver.bodyPart = part; receiver.health = health;
-            _receivers[part.ToString()] = receiver;
+            _receivers[name] = receiver;
         }
         var controllerObject = new GameObject("OpenControllerRig"); controllerObject.transform.SetParent(root.transform, false);
         var controllerRig = controllerObject.AddComponent<OpenControllerRig>();
@@ -249,7 +249,7 @@ public sealed class Game
     /// <summary>An attack on one body part, through the game's damage receiver.</summary>
     public void Attack(string part, AttackType type, float damage)
     {
-        var receiver = _receivers.FirstOrDefault(r => r.Key.StartsWith(part, StringComparison.OrdinalIgnoreCase)).Value
+        var receiver = _receivers.GetValueOrDefault(part.ToLowerInvariant())
             ?? throw new ArgumentException($"No body part '{part}'. Parts: {string.Join(", ", _receivers.Keys)}");
         receiver.ReceiveAttack(new Attack { attackType = type, damage = damage, direction = Rig.physicsRig.torso.rbChest.transform.forward * -1f });
     }
@@ -326,6 +326,9 @@ public sealed class Game
             .Select(r => r.sharedMaterial?.color.a ?? 0f).DefaultIfEmpty(0f).Max();
         return (Alpha("ImpactBlackout.Blackout"), Alpha("ImpactBlackout.Haze"));
     }
+
+    /// <summary>Prefixes and postfixes Harmony holds on any method.</summary>
+    public static int PatchCount() => HarmonyLib.Harmony.GetAllPatchedMethods().Sum(m => HarmonyLib.Harmony.GetPatchInfo(m) is { } info ? info.Prefixes.Count + info.Postfixes.Count : 0);
 
     /// <summary>One line of what the stand-ins hold now.</summary>
     public string State()

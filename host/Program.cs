@@ -49,7 +49,7 @@ public static class Program
                 case "reload": MelonPreferences.Load(); game.Run(.1f); break;
                 case "prefs": Console.WriteLine(File.Exists(MelonPreferences.FilePath) ? File.ReadAllText(MelonPreferences.FilePath) : "(no file)"); break;
                 case "menus": PrintMenu(Page.Root, ""); break;
-                case "quit": game.Mod.OnDeinitializeMelon(); Console.WriteLine($"BoneLib hook subscribers left: {BoneLib.Hooking.Subscribers}, Harmony patches left: {HarmonyLib.Harmony.GetAllPatchedMethods().Count()}"); break;
+                case "quit": game.Mod.OnDeinitializeMelon(); Console.WriteLine($"BoneLib hook subscribers left: {BoneLib.Hooking.Subscribers}, Harmony patches left: {Game.PatchCount()}"); break;
                 default: Console.Error.WriteLine($"Unknown step '{step}'."); return 2;
             }
             Console.WriteLine(game.State());

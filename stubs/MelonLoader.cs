@@ -143,6 +143,8 @@ namespace MelonLoader
             if (category is null) Categories.Add(category = new MelonPreferences_Category(identifier, display_name));
             return category;
         }
+        /// <summary>A fresh loader start: no categories until the mods create them again.</summary>
+        public static void Clear() => Categories.Clear();
         public static MelonPreferences_Category GetCategory(string identifier) => Categories.FirstOrDefault(c => c.Identifier == identifier);
         public static void Save()
         {

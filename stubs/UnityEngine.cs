@@ -28,14 +28,14 @@ namespace UnityEngine
         public int GetInstanceID() => _id;
         public static void Destroy(Object obj)
         {
-            if (obj is null) return;
+            if (obj is null || obj.Destroyed) return;
             obj.Destroyed = true;
             obj.OnDestroyed();
         }
         internal virtual void OnDestroyed() { }
         public static T Instantiate<T>(T original) where T : Object => (T)original.Clone();
         public static T[] FindObjectsOfType<T>() where T : Object
-            => GameObject.Live.SelectMany(g => g.Components).OfType<T>().Concat(GameObject.Live.OfType<T>()).ToArray();
+            => GameObject.Live.SelectMany(g => g.Components).OfType<T>().Concat(GameObject.Live.OfType<T>()).Where(o => !o.Destroyed).ToArray();
         /// <summary>The host's scene reset: drops every live object.</summary>
         public static void DestroyAll() { foreach (var g in GameObject.Live.ToArray()) Destroy(g); }
         internal virtual Object Clone()
@@ -82,7 +82,7 @@ namespace UnityEngine
         }
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) where T : class
             => new(transform.SelfAndDescendants().Where(t => includeInactive || t.gameObject.activeInHierarchy)
-                .SelectMany(t => t.gameObject._components.OfType<T>()).ToArray());
+                .SelectMany(t => t.gameObject._components.Where(c => !c.Destroyed).OfType<T>()).ToArray());
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
