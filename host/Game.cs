@@ -184,8 +184,8 @@ public sealed class Game
         Time.fixedTimeAsDouble += Time.fixedDeltaTime;
         Time.inFixedTimeStep = true;
         Mod?.OnFixedUpdate();
-        if (Rig != null) Rig.FixedUpdate();
         if (Rig != null) Rig.remapHeptaRig.ApplyMovement(new Vector2(0, Walk), false, Time.fixedDeltaTime);
+        if (Rig != null) Rig.FixedUpdate();
         Simulate(Time.fixedDeltaTime);
         Time.inFixedTimeStep = false;
     }
@@ -338,7 +338,7 @@ public sealed class Game
         var filter = UnityEngine.Object.FindObjectsOfType<AudioLowPassFilter>().Select(f => $"{f.gameObject.name}:{f.cutoffFrequency:F0}Hz");
         var made = UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.name.StartsWith("ImpactBlackout.") && g.activeInHierarchy)
             .GroupBy(g => g.name).Select(g => g.Count() > 1 ? $"{g.Key}x{g.Count()}" : g.Key);
-        string rig = Rig == null ? "none" : $"pelvisHeight={Rig.physicsRig.pelvisHeightMult:F2} walk={Rig.remapHeptaRig.LastMovement.y:F2} ragdoll={Rig.physicsRig.ragdolled} health={Rig.health.curr_Health:F0}";
+        string rig = Rig == null ? "none" : $"pelvisHeight={Rig.physicsRig.pelvisHeightMult:F2} walk={Rig.remapHeptaRig.LastMovement.y:F2} feet={Rig.physicsRig.LastFeetVelocity.magnitude:F2}m/s ragdoll={Rig.physicsRig.ragdolled} health={Rig.health.curr_Health:F0}";
         return $"[state] t={Time.realtimeSinceStartupAsDouble:F2} overlay black={black:F2} haze={haze:F2} | playing: {string.Join(", ", playing)}"
             + $" | filters: {string.Join(", ", filter)} | clips started: {AudioSource.Log.Count} | haptics: {InputDevices.Impulses.Count}"
             + $" | rig: {rig} | objects: {string.Join(", ", made)}";

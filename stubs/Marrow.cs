@@ -91,7 +91,9 @@ namespace Il2CppSLZ.Marrow
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnFixedUpdate(float deltaTime)
         {
-            ApplyFeetForce(Vector3.zero, Vector3.zero);
+            // Locomotion: the stick's forward input drives the feet at up to 2 m/s.
+            Vector2 stick = GetComponentInParent<RigManager>()?.remapHeptaRig?.LastMovement ?? Vector2.zero;
+            ApplyFeetForce(new Vector3(stick.x, 0, stick.y) * 2f, new Vector3(stick.x, 0, stick.y) * 4f);
             leftHand?.physHand?.FixedUpdateArm(leftHand.transform.position, leftHand.transform.rotation, leftHand.physHand._wristServo?.joint, deltaTime, false, false);
             rightHand?.physHand?.FixedUpdateArm(rightHand.transform.position, rightHand.transform.rotation, rightHand.physHand._wristServo?.joint, deltaTime, false, false);
         }

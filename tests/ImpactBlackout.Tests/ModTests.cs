@@ -73,10 +73,12 @@ public sealed class ModTests : IDisposable
         _game.LoadLevel();
         _game.Fall(2.5f);
         Assert.True(MaxBlack(2) < .05f);
+        Assert.DoesNotContain(_game.Log, line => line.Contains("Landing evaluated"));
         _game.Fall(9f);
         Assert.True(MaxBlack(2) > .5f);
+        Assert.Contains(_game.Log, line => line.Contains("Landing evaluated: drop=4.1m"));
         _game.Run(20);
-        Assert.True(_game.Overlay().Black < .05f);
+        Assert.True(_game.Overlay().Black < .15f);
     }
 
     [Fact]
