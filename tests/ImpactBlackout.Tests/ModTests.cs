@@ -153,6 +153,18 @@ public sealed class ModTests : IDisposable
     }
 
     [Fact]
+    public void ShatteredLegs_SlowTheWalkingRig()
+    {
+        _game.LoadLevel();
+        _game.Walk = 1;
+        _game.Run(1);
+        float healthy = _game.Rig.physicsRig.LastFeetVelocity.magnitude;
+        _game.Menu("Test Shatter Legs");
+        _game.Run(1);
+        Assert.True(_game.Rig.physicsRig.LastFeetVelocity.magnitude < healthy * .9f);
+    }
+
+    [Fact]
     public void FloorBloodTrailTest_LeavesBloodOnTheFloor()
     {
         _game.LoadLevel();
