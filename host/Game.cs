@@ -191,7 +191,12 @@ public sealed class Game
     }
 
     /// <summary>Forward stick input the player holds, 0..1.</summary>
-    public float Walk { get; set; }
+    public float Walk
+    {
+        get => _walk;
+        set { _walk = value; InputDevices.Set(XRNode.LeftHand, CommonUsages.primary2DAxis, new Vector2(0, value)); }
+    }
+    private float _walk;
 
     /// <summary>
     /// Bodies move with their velocities. In the air they fall; when the feet reach the floor
