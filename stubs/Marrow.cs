@@ -93,7 +93,8 @@ namespace Il2CppSLZ.Marrow
         {
             // Locomotion: the stick's forward input drives the feet at up to 2 m/s.
             Vector2 stick = GetComponentInParent<RigManager>()?.remapHeptaRig?.LastMovement ?? Vector2.zero;
-            ApplyFeetForce(new Vector3(stick.x, 0, stick.y) * 2f, new Vector3(stick.x, 0, stick.y) * 4f);
+            var move = new Vector3(stick.x, 0, stick.y);
+            ApplyFeetForce(move * 2f, move * 4f);
             leftHand?.physHand?.FixedUpdateArm(leftHand.transform.position, leftHand.transform.rotation, leftHand.physHand._wristServo?.joint, deltaTime, false, false);
             rightHand?.physHand?.FixedUpdateArm(rightHand.transform.position, rightHand.transform.rotation, rightHand.physHand._wristServo?.joint, deltaTime, false, false);
         }
