@@ -313,6 +313,7 @@ public sealed class Game
         var lines = File.Exists(MelonPreferences.FilePath) ? File.ReadAllLines(MelonPreferences.FilePath).ToList() : new List<string> { "[ImpactBlackout]" };
         int at = lines.FindIndex(l => l.Split('=')[0].Trim() == name);
         if (at >= 0) lines[at] = $"{name} = {value}"; else lines.Insert(lines.IndexOf("[ImpactBlackout]") + 1, $"{name} = {value}");
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(MelonPreferences.FilePath))!);
         File.WriteAllLines(MelonPreferences.FilePath, lines);
     }
 

@@ -15,7 +15,7 @@ namespace ImpactBlackout.Tests;
 /// <summary>Each test loads the mod as the host does, into a level unless it says otherwise.</summary>
 public sealed class ModTests : IDisposable
 {
-    private readonly string _file = Path.Combine(Path.GetTempPath(), $"ImpactBlackout-{Guid.NewGuid():N}.cfg");
+    private readonly string _file = Path.Combine(Path.GetTempPath(), $"ImpactBlackout-{Guid.NewGuid():N}", "MelonPreferences.cfg");
     private readonly Game _game;
 
     public ModTests() { _game = new Game(_file); _game.Load(); }
@@ -23,7 +23,7 @@ public sealed class ModTests : IDisposable
     public void Dispose()
     {
         if (_game.Mod.HarmonyInstance.GetPatchedMethods().Any()) _game.Mod.OnDeinitializeMelon();
-        File.Delete(_file);
+        if (Directory.Exists(Path.GetDirectoryName(_file))) Directory.Delete(Path.GetDirectoryName(_file)!, true);
     }
 
     private bool Made(string name) => UnityEngine.Object.FindObjectsOfType<GameObject>().Any(g => g.name == name && g.activeInHierarchy);
