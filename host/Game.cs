@@ -317,12 +317,12 @@ public sealed class Game
         File.WriteAllLines(MelonPreferences.FilePath, lines);
     }
 
-    /// <summary>Holds the selected breath chord (left trigger and stick click) for this long.</summary>
+    /// <summary>Holds the selected breath chord (left trigger and stick click) for this long, then lets go of it alone.</summary>
     public void HoldBreath(float seconds)
     {
         InputDevices.Set(XRNode.LeftHand, CommonUsages.trigger, 1f); InputDevices.Set(XRNode.LeftHand, CommonUsages.primary2DAxisClick, true);
         Run(seconds);
-        InputDevices.Clear();
+        InputDevices.Set(XRNode.LeftHand, CommonUsages.trigger, 0f); InputDevices.Set(XRNode.LeftHand, CommonUsages.primary2DAxisClick, false);
     }
 
     /// <summary>Black and haze layers of the overlay: alpha, or 0 while hidden.</summary>
