@@ -110,6 +110,9 @@ internal sealed class BlackoutController
 
         if (breath.Holding && CanHoldBreath(now))
         {
+            // A new hold drops the microsleep, faint and forced-collapse flags of an earlier
+            // blackout's recovery.
+            if (Stage is not (BlackoutStage.BreathHeld or BlackoutStage.BreathClosing)) _microsleep = _recoveringFromFaint = _forcePhysical = false;
             TickBreath(breath.Oxygen, delta, physiology.Effort);
             return;
         }

@@ -12,7 +12,7 @@ internal sealed class BreathingAudio(Action<string> warn)
     private double _nextCycle, _gaspUntil;
     private float _gaspGain;
     private int _seenGasp;
-    private bool _playing, _wasStrained, _reportedError;
+    private bool _playing, _wasStrained, _resumeGasp, _reportedError;
 
     public bool IsGaspActive(double now) => now < _gaspUntil;
 
@@ -66,7 +66,7 @@ internal sealed class BreathingAudio(Action<string> warn)
         try
         {
             // Leaving strained mode lets the next strong gasp use the choke clip.
-            bool resumeGasp = _wasStrained && !strained;
+            _resumeGasp |= _wasStrained && !strained;
             if (strained != _wasStrained)
             {
                 source.Stop();
@@ -84,7 +84,8 @@ internal sealed class BreathingAudio(Action<string> warn)
             if (startedGasp)
             {
                 // The choke variant needs strength of at least 0.68.
-                bool raspyGasp = (sharpGasp || rasp > .54f || resumeGasp) && gaspStrength >= .68f;
+                bool raspyGasp = (sharpGasp || rasp > .54f || _resumeGasp) && gaspStrength >= .68f;
+                if (gaspStrength >= .68f) _resumeGasp = false;
                 source.Stop();
                 source.pitch = 1;
                 _gaspGain = gaspStrength;

@@ -129,6 +129,7 @@ public sealed partial class ImpactBlackoutMod
     {
         // Brain injury and fractures, which ClearAcute leaves, are cleared too, and queued
         // releases are dropped.
+        ClearAcute();
         fractures.Clear();
         rupture.Clear();
         bleeding.Clear();

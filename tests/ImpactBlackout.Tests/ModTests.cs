@@ -139,6 +139,28 @@ public sealed class ModTests : IDisposable
     }
 
     [Fact]
+    public void BreathHold_AfterAMicrosleep_RecoversAtFullLength()
+    {
+        var preferences = new ModPreferences(_ => { });
+        var blackout = new BlackoutController();
+        blackout.StartTrauma(100, 1, preferences);
+        double t = 100;
+        for (; t < 105; t += .02) blackout.Tick(t, preferences);
+        for (; t < 107; t += .02) blackout.Tick(t, preferences, new BreathFrame(true, 0));
+        for (; t < 110; t += .02) blackout.Tick(t, preferences);
+        Assert.Equal(BlackoutStage.Groggy, blackout.Stage);
+    }
+
+    [Fact]
+    public void TraumaAudio_PlaysTheLastCue_AndStaysBound()
+    {
+        var audio = new ProceduralAudioEngine();
+        audio.Bind(new GameObject("Eye").AddComponent<Camera>(), _ => { });
+        audio.Play(TraumaCue.Ground, new ModPreferences(_ => { }));
+        Assert.True(Made("ImpactBlackout.TraumaAudio"));
+    }
+
+    [Fact]
     public void Knockout_PlaysRingAndHeartbeat_AndRagdollsTheRigUntilHealed()
     {
         _game.LoadLevel();
