@@ -85,7 +85,7 @@ internal sealed class BreathingAudio(Action<string> warn)
             {
                 // The choke variant needs strength of at least 0.68.
                 bool raspyGasp = (sharpGasp || rasp > .54f || _resumeGasp) && gaspStrength >= .68f;
-                if (gaspStrength >= .68f) _resumeGasp = false;
+                if (raspyGasp) _resumeGasp = false;
                 source.Stop();
                 source.pitch = 1;
                 _gaspGain = gaspStrength;
