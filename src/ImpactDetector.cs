@@ -261,9 +261,9 @@ internal sealed class ImpactDetector
         // Scoring needs a previous step length to divide by, so the first step after a reset or a
         // warp never reports.
         var scoreKinematics = (acceptNewImpact || captureTrauma) && _quietSteps == 0 && step > 0f;
-        var maxG = 0f;
-        var spineZone = InjuryZone.None;
-        var spineImpact = default(RegionImpact);
+        var maxTorsoDeltaV = 0f;
+        var hitZones = InjuryZone.None;
+        var regionalImpact = default(RegionImpact);
         var maxBlunt = 0f;
         var maxWall = 0f;
         var impactSpeed = 0f;
@@ -274,7 +274,7 @@ internal sealed class ImpactDetector
         var headMajor = 0f;
         var blastTrauma = 0f;
         var anyLive = false;
-        var legacyDiscontinuity = false;
+        var torsoDiscontinuity = false;
         for (var i = 0; i < _bodies.Length; i++)
         {
             ref var sample = ref _bodies[i];
@@ -297,7 +297,7 @@ internal sealed class ImpactDetector
                     // anyLive is only true once an earlier body sampled finite values. The chest
                     // or head therefore stands in for the pelvis only when the pelvis produced
                     // nothing this step.
-                    if (i == 0 || (i < TorsoBodies && !anyLive)) legacyDiscontinuity = true;
+                    if (i == 0 || (i < TorsoBodies && !anyLive)) torsoDiscontinuity = true;
                     _windows[i].Reset();
                 }
                 else
@@ -306,7 +306,7 @@ internal sealed class ImpactDetector
                     var score = ScoreContacts(velocityChange, i);
                     if (i == 0) score = Mathf.Max(score, ScoreContacts(velocityChange, IndirectContact));
                     var blast = i < TorsoBodies ? ScoreBlasts(velocityChange, sample.PreviousPosition) : 0f;
-                    if (i < TorsoBodies) maxG = Mathf.Max(maxG, Mathf.Max(score, blast));
+                    if (i < TorsoBodies) maxTorsoDeltaV = Mathf.Max(maxTorsoDeltaV, Mathf.Max(score, blast));
                     var wall = i < TorsoBodies + 6 && captureTrauma ? ScoreWall(i) : 0f;
                     var contact = BestContact(i);
                     if (captureTrauma && i < TorsoBodies)
@@ -318,17 +318,17 @@ internal sealed class ImpactDetector
                     // traumaPulse is the windowed velocity along the contact normal. It ramps from
                     // 2.3 up to 7 m/s for arm bodies (3–8) and up to 6 m/s elsewhere. For example,
                     // 4.65 on an arm gives 0.5.
-                    var traumaG = Mathf.InverseLerp(2.3f, i >= TorsoBodies && i < TorsoBodies + 6 ? 7f : 6f, traumaPulse);
+                    var traumaSeverity = Mathf.InverseLerp(2.3f, i >= TorsoBodies && i < TorsoBodies + 6 ? 7f : 6f, traumaPulse);
                     // Delta-v in m/s divided by step * g gives G. For example, 4.9 m/s over a 1/90
                     // s step is 4.9 / (0.01111 * 9.80665), about 45 G. The regional threshold caps
                     // minG at 24 so limb hits register even when minG is set high.
-                    if (score / (step * StandardGravity) >= Math.Min(minG, 24f) || wall >= 0.56f || traumaG >= 0.15f)
+                    if (score / (step * StandardGravity) >= Math.Min(minG, 24f) || wall >= 0.56f || traumaSeverity >= 0.15f)
                     {
                         var zone = Zone(i);
-                        spineZone |= zone;
-                        spineImpact = spineImpact.Record(zone, Mathf.Max(Mathf.Max(wall, traumaG), Mathf.InverseLerp(15f, Math.Max(42f, severeG), score / (step * StandardGravity))));
+                        hitZones |= zone;
+                        regionalImpact = regionalImpact.Record(zone, Mathf.Max(Mathf.Max(wall, traumaSeverity), Mathf.InverseLerp(15f, Math.Max(42f, severeG), score / (step * StandardGravity))));
                         maxBlunt = Math.Max(maxBlunt, score);
-                        maxWall = Math.Max(maxWall, Math.Max(wall, traumaG));
+                        maxWall = Math.Max(maxWall, Math.Max(wall, traumaSeverity));
                         var speed = Mathf.Max(score, contact.ImpulseDeltaV);
                         if (speed > impactSpeed)
                         {
@@ -350,11 +350,11 @@ internal sealed class ImpactDetector
         // The pelvis, or the chest or head when no earlier body was live, jumped beyond what its
         // speed allows. The whole step is then treated as a warp: contacts and blasts are cleared,
         // every window is reset, and one further step is skipped.
-        if (legacyDiscontinuity) Array.Clear(_contacts, 0, _contacts.Length);
+        if (torsoDiscontinuity) Array.Clear(_contacts, 0, _contacts.Length);
         _previousStep = seconds;
-        if (legacyDiscontinuity) Array.Clear(_blasts, 0, _blasts.Length);
+        if (torsoDiscontinuity) Array.Clear(_blasts, 0, _blasts.Length);
         if (_quietSteps > 0) _quietSteps--;
-        if (legacyDiscontinuity)
+        if (torsoDiscontinuity)
         {
             DiscontinuousThisStep = true;
             // This is set after the decrement above, so the next TrySample sees 1, skips scoring
@@ -365,18 +365,18 @@ internal sealed class ImpactDetector
         }
         _captureContacts = (acceptNewImpact || captureTrauma) && anyLive && _quietSteps == 0;
         _captureTrauma = captureTrauma && _captureContacts;
-        if (!scoreKinematics || legacyDiscontinuity) return false;
+        if (!scoreKinematics || torsoDiscontinuity) return false;
         if (captureTrauma && blastTrauma > 0f) VerifiedBlastTrauma?.Invoke(blastTrauma);
-        if (captureTrauma && (spineZone != InjuryZone.None || chestMajor > 0f || frontalMajor > 0f || headMajor > 0f))
+        if (captureTrauma && (hitZones != InjuryZone.None || chestMajor > 0f || frontalMajor > 0f || headMajor > 0f))
         {
             var impactG = maxBlunt / (step * StandardGravity);
-            LastEvidence = new ImpactEvidence(spineZone,
+            LastEvidence = new ImpactEvidence(hitZones,
                 Math.Max(maxWall, Mathf.InverseLerp(15f, Math.Max(42f, severeG), impactG)), impactDirection)
-                    with { Regional = spineImpact, MajorChest = chestMajor, MajorFrontal = frontalMajor,
+                    with { Regional = regionalImpact, MajorChest = chestMajor, MajorFrontal = frontalMajor,
                         CatastrophicHead = headMajor, SideLeg = sideLegZone };
         }
         if (!acceptNewImpact) return false;
-        var g = maxG / (step * StandardGravity);
+        var g = maxTorsoDeltaV / (step * StandardGravity);
         // The negated comparison also rejects NaN. severeG must exceed minG by at least 1 so the
         // severity range is never empty.
         if (!float.IsFinite(g) || !(severeG >= minG + 1f) || g < minG) return false;

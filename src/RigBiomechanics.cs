@@ -971,7 +971,7 @@ internal sealed class RigBiomechanics
         }
     }
 
-    private float Arm(PhysHand arm)
+    private float StrengthOf(PhysHand arm)
     {
         if (UnityLifetime.SameLiving(arm, _left))
         {
@@ -991,7 +991,7 @@ internal sealed class RigBiomechanics
         {
             return;
         }
-        float strength = self.Arm(__instance);
+        float strength = self.StrengthOf(__instance);
         if (strength >= 0.999f || !self.CanDrive())
         {
             return;
