@@ -50,8 +50,8 @@ internal sealed class BallisticHitCorrelation
    /// </summary>
    public void Note(double now, float flightSeconds, float offset, InjuryZone zone, Vector3 point, Vector3 direction)
    {
-      double travel = Math.Clamp(flightSeconds, 0f, .65f);
-      _recent[_next] = new(now + Math.Max(0, travel - .11), now + travel + .18, offset, zone, point, direction);
+      double flight = Math.Clamp(flightSeconds, 0f, .65f);
+      _recent[_next] = new(now + Math.Max(0, flight - .11), now + flight + .18, offset, zone, point, direction);
       _next = (_next + 1) % _recent.Length;
    }
    public bool Observe(double now, float current, float maximum, out BallisticHit hit)

@@ -35,27 +35,27 @@ internal sealed class CprResuscitationController
    {
       if (position is not { } value || !float.IsFinite(value.sqrMagnitude)) { hand = default; return false; }
       var relative = value - center;
-      float distance = relative.sqrMagnitude;
-      float pressure = Vector3.Dot(relative, normal);
+      float sqrDistance = relative.sqrMagnitude;
+      float height = Vector3.Dot(relative, normal);
       var delta = relative - hand.Previous;
       // A jump over .18 in one frame is treated as lost tracking, and the hand re-arms from its
       // new depth.
       bool tracked = hand.Ready && delta.sqrMagnitude < .18f * .18f;
       hand.Previous = relative;
       hand.Ready = true;
-      if (!tracked) { hand.Armed = true; hand.Bottom = pressure; return false; }
-      if (distance > Reach * Reach) { hand.Armed = true; return false; }
+      if (!tracked) { hand.Armed = true; hand.Bottom = height; return false; }
+      if (sqrDistance > Reach * Reach) { hand.Armed = true; return false; }
       // After a stroke the hand must rise .032 above its lowest point before it can count again.
       if (!hand.Armed)
       {
-         hand.Bottom = Math.Min(hand.Bottom, pressure);
-         if (pressure - hand.Bottom >= .032f) hand.Armed = true;
+         hand.Bottom = Math.Min(hand.Bottom, height);
+         if (height - hand.Bottom >= .032f) hand.Armed = true;
          return false;
       }
       if (!ready || -Vector3.Dot(delta, normal) < MinimumSpeed * dt ||
-          pressure < -.07f) return false;
+          height < -.07f) return false;
       hand.Armed = false;
-      hand.Bottom = pressure;
+      hand.Bottom = height;
       return true;
    }
    public void Reset() { _left = _right = default; _cooldown = 0; _previousNormal = default; }

@@ -55,7 +55,7 @@ internal sealed class HazardsAndSyncope
     public bool Tick(float delta, Vector3 head, bool submerged, float accelerationG, bool debrisEnabled)
     {
         // True only on the tick whose delta uses up the remaining shock.
-        var newlyShocked = Shock > 0 && Shock <= delta && debrisEnabled;
+        var shockEnded = Shock > 0 && Shock <= delta && debrisEnabled;
         Shock = debrisEnabled ? Math.Max(0, Shock - delta) : 0;
         _debris = debrisEnabled ? Math.Max(0, _debris - delta) : 0;
         Choking = _debris > 0 && (head - _blastCenter).sqrMagnitude <= _blastRadius * _blastRadius;
@@ -65,7 +65,7 @@ internal sealed class HazardsAndSyncope
         Concussion = Math.Max(0, Concussion - delta);
         // Rises 1 per second at 3.2 g or more and falls 2 per second otherwise, within 0 to 5.
         GSeconds = Math.Clamp(GSeconds + delta * (accelerationG >= 3.2f ? 1 : -2), 0, 5);
-        return newlyShocked;
+        return shockEnded;
     }
 
     public void ClearSignals() { Shock = _debris = Cold = GSeconds = 0; Wet = Choking = false; }

@@ -16,7 +16,7 @@ internal sealed class PhysiologyEngine
     private TraumaPresentation _prior, _current;
     private float _pain, _traumaImpulse, _heat, _treatment, _coughAt, _injuryGate;
     private bool _treatedChord;
-    private bool _wasAsphyxiating, _overloadLatched, _breathSurge;
+    private bool _wasAsphyxiating, _overloadLatched, _sustainedGLatched;
     private float _collapse, _collapseExpiry, _microRest;
     private bool _collapseCumulative;
     private float _warmth, _effortCharge, _earTime, _earDuration, _stabilizationDelay, _surgeAfter;
@@ -86,14 +86,14 @@ internal sealed class PhysiologyEngine
         if (_injuryGate > 0f || hit.Zones == InjuryZone.None)
             return;
         // Arm values are read before the hits so a rise can be reported as a new fracture.
-        var legL = Fractures.LeftArm;
-        var legR = Fractures.RightArm;
+        var leftArmBefore = Fractures.LeftArm;
+        var rightArmBefore = Fractures.RightArm;
         var fractures = p.Fractures
             ? Fractures.Hit(hit.Zones & InjuryZone.LeftArm, hit.Regional?.Left ?? hit.Severity, p.Stingers)
                 + Fractures.Hit(hit.Zones & InjuryZone.RightArm, hit.Regional?.Right ?? hit.Severity, p.Stingers)
             : 0;
-        if (Fractures.LeftArm > legL) ReportInjury?.Invoke("FRACTURE: left arm.");
-        if (Fractures.RightArm > legR) ReportInjury?.Invoke("FRACTURE: right arm.");
+        if (Fractures.LeftArm > leftArmBefore) ReportInjury?.Invoke("FRACTURE: left arm.");
+        if (Fractures.RightArm > rightArmBefore) ReportInjury?.Invoke("FRACTURE: right arm.");
         var structural = (hit.Zones & (InjuryZone.Pelvis | InjuryZone.Chest)) != 0;
         var cranial = (hit.Zones & InjuryZone.Head) != 0;
         var limb = (hit.Zones & (InjuryZone.LeftArm | InjuryZone.RightArm | InjuryZone.Legs | InjuryZone.LeftLeg | InjuryZone.RightLeg)) != 0;
@@ -345,12 +345,12 @@ internal sealed class PhysiologyEngine
             _current.HeartRate > 108f || faintLead <= 18f || deficit >= 0.3f ||
             OxygenSaturation < 0.83f || _surgeAfter > 0f || _collapseCumulative,
             settings.SelfStabilization && blackout.BlackAlpha < 0.98f && !motion.Treatment);
-        UpdatePolishTimers(dt, motion, settings, deficit, ribs, recoveringMotor,
+        UpdateWarmthAndEarPulse(dt, motion, settings, deficit, ribs, recoveringMotor,
             malaise, blackout.BlackAlpha < 0.4f);
-        var method = Math.Max(deficit * 0.85f, Math.Max(
+        var catchRisk = Math.Max(deficit * 0.85f, Math.Max(
             recoveringMotor ? 0.44f : 0f,
             settings.Fractures && Fractures.Legs is > 0f and < 0.9f ? 0.49f : 0f));
-        Posture.TickCatch(dt, motion.WalkSpeed, method,
+        Posture.TickCatch(dt, motion.WalkSpeed, catchRisk,
             settings.CatchStep && motion.Grounded && !Fractures.Crawl && blackout.BlackAlpha < 0.4f);
         // Balances at effort 0.36, where 0.032·e equals 0.018·(1 − e).
         _heat = Math.Clamp(_heat + dt * (0.032f * effort - 0.018f * (1f - effort)), 0f, 1f);
@@ -360,10 +360,10 @@ internal sealed class PhysiologyEngine
         // Cleared each step while disabled, so a spasm begun before disabling ends.
         if (!settings.DiaphragmSpasm)
             Diaphragm.Clear();
-        var spamSpent = Diaphragm.Tick(dt);
-        var spammed = Diaphragm.Active;
+        var spasmEnded = Diaphragm.Tick(dt);
+        var spasming = Diaphragm.Active;
         var bleeding = settings.InternalBleeding && Pulmonary.Severity > 0f;
-        var choking = submerged || Hazards.Choking || spammed;
+        var choking = submerged || Hazards.Choking || spasming;
         var ribReserve = RibReserve(settings);
         // Airway loss takes priority over breath-holding. Submerged at rib reserve 0.5 with a 60 s
         // hold, saturation falls 1/30 per second, so a full reading lasts about 30 s.
@@ -411,7 +411,7 @@ internal sealed class PhysiologyEngine
         }
         // Runs before the asphyxia flag is updated below, so the gasp fires on the step breathing
         // returns. A recovery gasp needs saturation under 0.86.
-        if (spamSpent && !choking)
+        if (spasmEnded && !choking)
         {
             SignalGasp(1f);
         }
@@ -422,7 +422,7 @@ internal sealed class PhysiologyEngine
         _wasAsphyxiating = choking;
         if (bleeding)
         {
-            if (Pulmonary.Tick(dt, !spammed && blackout.BlackAlpha < 0.98f))
+            if (Pulmonary.Tick(dt, !spasming && blackout.BlackAlpha < 0.98f))
             {
                 Posture.Cough(Pulmonary.Severity);
                 SetCue(TraumaCue.WetCough);
@@ -496,13 +496,13 @@ internal sealed class PhysiologyEngine
             ? ProjectBleedCollapse(deficit, Blood.BleedRate, shockLoad)
             : float.PositiveInfinity;
         // Fires once after 3 s of sustained G and re-arms only below 0.5 s.
-        if (settings.SustainedG && Hazards.GSeconds >= 3f && !_breathSurge)
+        if (settings.SustainedG && Hazards.GSeconds >= 3f && !_sustainedGLatched)
         {
-            _breathSurge = true;
+            _sustainedGLatched = true;
             RequestCollapse(5.5f);
         }
         if (Hazards.GSeconds < 0.5f)
-            _breathSurge = false;
+            _sustainedGLatched = false;
         if (settings.Microsleeps && deficit > 0.55f && motion.Effort > 0.6f && _microRest <= 0f)
         {
             // At deficit 0.6 this lasts 0.92 s, under 1.3 s, so it takes the short expiry and the
@@ -515,22 +515,22 @@ internal sealed class PhysiologyEngine
         var cold = Math.Max(Hazards.Cold, deficit >= 0.45f ? deficit * 0.75f : 0f);
         // Later steps override earlier ones: adrenaline floor, then the blackout override, then
         // malaise, drowsiness and stabilization.
-        var loss = blackout.HeartBpm + 35f * deficit + 14f * _heat +
+        var heartTarget = blackout.HeartBpm + 35f * deficit + 14f * _heat +
             42f * (1f - OxygenSaturation) + 31f * _pain;
         if (Fractures.Adrenaline > 0f)
-            loss = Math.Max(loss, 155f + 17f * motion.Effort);
+            heartTarget = Math.Max(heartTarget, 155f + 17f * motion.Effort);
         if (blackout.BlackAlpha >= 0.98f && blackout.HeartMuffle >= 0.75f)
-            loss = blackout.HeartBpm + 9f * deficit;
+            heartTarget = blackout.HeartBpm + 9f * deficit;
         if (malaise > 0.1f && blackout.HeartMuffle < 0.9f && Fractures.Adrenaline <= 0f)
-            loss = Mathf.Lerp(loss, 55f + 20f * (1f - malaise) + 26f * deficit, malaise);
+            heartTarget = Mathf.Lerp(heartTarget, 55f + 20f * (1f - malaise) + 26f * deficit, malaise);
         if (Fractures.Drowsy > 0f && deficit < 0.45f)
-            loss -= 7f * Fractures.Drowsy / 13.5f;
+            heartTarget -= 7f * Fractures.Drowsy / 13.5f;
         // Stabilization compresses rate above 82. For example, 140 becomes 82 + 58·0.58 ≈ 115.6.
-        if (Stabilization.Active && loss > 82f)
-            loss = 82f + (loss - 82f) * 0.58f;
+        if (Stabilization.Active && heartTarget > 82f)
+            heartTarget = 82f + (heartTarget - 82f) * 0.58f;
         // The exponential step follows the target at 4 per second regardless of step size. A 0.1 s
         // step moves about 33% of the gap.
-        var heart = Mathf.Lerp(_current.HeartRate, Math.Clamp(loss, 55f, 185f), 1f - MathF.Exp(-dt * 4f));
+        var heart = Mathf.Lerp(_current.HeartRate, Math.Clamp(heartTarget, 55f, 185f), 1f - MathF.Exp(-dt * 4f));
         var leftStinger = Math.Clamp(0.2f * cold + (settings.Stingers ? 0.53f * Fractures.LeftStinger / 12f : 0f) + 0.08f * brain, 0f, 1f);
         var rightStinger = Math.Clamp(0.2f * cold + (settings.Stingers ? 0.53f * Fractures.RightStinger / 12f : 0f) + 0.08f * brain, 0f, 1f);
         var resp = 18f + ribs * (11f + 12f * motion.Effort) + 13f * deficit + 14f * _heat;
@@ -539,23 +539,23 @@ internal sealed class PhysiologyEngine
             Hazards.Shock / 5f, resp, heart, leftStinger, rightStinger);
     }
 
-    private void UpdatePolishTimers(float dt, TraumaMotion motion, ModPreferences settings,
+    private void UpdateWarmthAndEarPulse(float dt, TraumaMotion motion, ModPreferences settings,
         float deficit, float ribs, bool recoveringMotor, float malaise, bool conscious)
     {
-        var exertedByAccident = deficit > 0.07f && deficit <= 0.5f ||
+        var impaired = deficit > 0.07f && deficit <= 0.5f ||
             settings.Fractures && Fractures.Legs is > 0f and < 0.9f ||
             recoveringMotor || malaise > 0.07f;
-        var walking = conscious && exertedByAccident && motion.Grounded &&
+        var walking = conscious && impaired && motion.Grounded &&
             !motion.Dragging && motion.WalkSpeed >= 0.55f && motion.WalkSpeed <= 3.8f;
         // With warm-up on, warmth fills in 6.5 s (1/6.5 per second) while walking and drains in 10
         // s otherwise.
         _warmth = settings.WarmUp ? Math.Clamp(_warmth + dt * (walking ? 0.15384616f : -0.1f), 0f, 1f) : 0f;
-        var leverage = conscious && (motion.Grounded && (motion.Effort > 0.67f ||
+        var straining = conscious && (motion.Grounded && (motion.Effort > 0.67f ||
             motion.WalkInput && motion.WalkSpeed > (deficit > 0.22f || ribs > 0.45f ? 2.25f : 3.3f)) ||
             motion.ClimbSpeed > 0.35f || motion.Dragging && (ribs > 0f || deficit > 0.1f));
         if (!settings.EarPulse) { _earDuration = _earTime = _effortCharge = 0f; return; }
         _earTime = Math.Max(0f, _earTime - dt);
-        if (leverage) _effortCharge = Math.Min(5f, _effortCharge + dt);
+        if (straining) _effortCharge = Math.Min(5f, _effortCharge + dt);
         else if (_effortCharge >= 1.45f)
         {
             // Fires when effort stops after at least 1.45 s of charge. A full 5 s charge gives an
@@ -657,7 +657,7 @@ internal sealed class PhysiologyEngine
         _warmth = _effortCharge = _earTime = _earDuration = _stabilizationDelay = _surgeAfter = 0f;
         // Set so a treatment pose held through the reset does not count until it is released.
         _treatedChord = true;
-        _collapseCumulative = false; _wasAsphyxiating = _breathSurge = false;
+        _collapseCumulative = false; _wasAsphyxiating = _sustainedGLatched = false;
         Hazards.ClearSignals();
         OxygenSaturation = 1f;
         SecondsUntilBleedCollapse = float.PositiveInfinity;
