@@ -92,10 +92,10 @@ internal sealed class BlackoutOverlay
 			// The texture is swapped only when the mode changes. The pulse runs one cycle per
 			// heartbeat (at 60 bpm, one per second), with the rate floored at 55. The UVs are
 			// rewritten only when the radius changes or the offset moves more than about .0007.
-			if (visibleSpatter != _spatterActive || visibleScotoma != _scotomaActive || visibleScotoma && !UnityLifetime.SameLiving(_hazeMaterial!.mainTexture,_scotoma)) _hazeMaterial!.mainTexture=visibleSpatter?_bloodSpatter:visibleScotoma?_scotoma:GetHazeTexture(); _scotomaActive=visibleScotoma; _spatterActive=visibleSpatter; float t=(float)now, beat=Mathf.Sin(t*Mathf.Max(55,frame.HeartBpm)*MathF.PI/30), amplitude=(visibleScotoma?.020f*injury.Brain:0)+.048f*injury.Concussion; var offset=new Vector2(amplitude*Mathf.Sin(t*6.5f),amplitude*.52f*Mathf.Cos(t*4.1f)); float tunnelRadius=visibleSpatter?.9f:visibleScotoma?.65f+injury.Brain*.44f+.018f*beat:Mathf.Min(frame.TunnelRadius,injury.Pain>BlackOffset?.91f:injury.Concussion>BlackOffset?1.1f:2); if(_lastRadius!=tunnelRadius || (_lastUvOffset-offset).sqrMagnitude>5e-07f) SetTunnelRadius(tunnelRadius,offset);
+			if (visibleSpatter != _spatterActive || visibleScotoma != _scotomaActive || visibleScotoma && !UnityLifetime.SameLiving(_hazeMaterial!.mainTexture,_scotoma)) _hazeMaterial!.mainTexture=visibleSpatter?_bloodSpatter:visibleScotoma?_scotoma:GetHazeTexture(); _scotomaActive=visibleScotoma; _spatterActive=visibleSpatter; float t=(float)now, beat=Mathf.Sin(t*Mathf.Max(55,frame.HeartBpm)*MathF.PI/30), amplitude=(visibleScotoma?.020f*injury.Brain:0)+.048f*injury.Concussion; var offset=new Vector2(amplitude*Mathf.Sin(t*6.5f),amplitude*.52f*Mathf.Cos(t*4.1f)); float tunnelRadius=visibleSpatter?.9f:visibleScotoma?.65f+injury.Brain*.44f+.018f*beat:Mathf.Min(frame.TunnelRadius,injury.Pain>.01f?.91f:injury.Concussion>.01f?1.1f:2); if(_lastRadius!=tunnelRadius || (_lastUvOffset-offset).sqrMagnitude>5e-07f) SetTunnelRadius(tunnelRadius,offset);
 		}
 		// A tint change forces a material write even when alpha is unchanged.
-		var hazeColor=visibleSpatter?new Color(.43f,.065f,.085f):Color.Lerp(Color.white*(visibleScotoma?.018f:_hazeTint),new Color(.57f,ViewportOverscan,.032f),injury.Pain); SetLayer(_hazeQuad, _hazeMaterial, hazeColor, hazeAlpha, ref _lastHaze, hazeColor!=_lastHazeTint); _lastHazeTint=hazeColor;
+		var hazeColor=visibleSpatter?new Color(.43f,.065f,.085f):Color.Lerp(Color.white*(visibleScotoma?.018f:_hazeTint),new Color(.57f,.05f,.032f),injury.Pain); SetLayer(_hazeQuad, _hazeMaterial, hazeColor, hazeAlpha, ref _lastHaze, hazeColor!=_lastHazeTint); _lastHazeTint=hazeColor;
 		SetLayer(_blackQuad, _blackMaterial, frame.VeilGray, frame.BlackAlpha, ref _lastBlack, !(_lastVeilGray == frame.VeilGray));
 		_lastVeilGray = frame.VeilGray;
 	}
@@ -166,7 +166,7 @@ internal sealed class BlackoutOverlay
 	{
 		// For example, radius 1 with eye half .5 gives .35 / .5 = .7. A smaller radius raises the
 		// scale and closes the tunnel. The radius is floored at .015.
-		const float Feather = .7f; var distance = Mathf.Max(NearMargin,radius); var angle=Feather/(2*distance);
+		const float Feather = .7f; var distance = Mathf.Max(.015f,radius); var angle=Feather/(2*distance);
 		return new(angle/Mathf.Max(.01f,eyeHalf.x), angle/Mathf.Max(.01f,eyeHalf.y));
 	}
 
@@ -272,7 +272,7 @@ internal sealed class BlackoutOverlay
 		if (Mathf.Abs(viewHalf.x-_viewUvHalf.x)>.0005f || Mathf.Abs(viewHalf.y-_viewUvHalf.y)>.0005f) { _viewUvHalf=viewHalf; _lastRadius=-1; }
 		// The black quad moves .01 nearer only at the default depth, and only when the near plane
 		// allows it.
-		ApplyGeometry(blackQuad!.transform, scale, depth == Distance && (near + NearMargin) / Mathf.Max(scaleZ, .001f) <= .24f ? depth - .01f : depth);
+		ApplyGeometry(blackQuad!.transform, scale, depth == Distance && (near + NearMargin) / Mathf.Max(scaleZ, .001f) <= .24f ? depth - BlackOffset : depth);
 		ApplyGeometry(hazeQuad!.transform, scale, depth);
 	}
 
@@ -287,9 +287,9 @@ internal sealed class BlackoutOverlay
 		extent = default;
 		depth = Distance;
 		float camFar = eye.farClipPlane; if (camFar <= near + .03f) return false;
-		// The far probe is at most 2, or near + 1, and stays inside the far plane.
+		// The far probe is 2, or near + 1 when that is farther, and stays inside the far plane.
 		float far = Mathf.Min(camFar - NearMargin, Mathf.Max(2, near + 1));
-		var world = eye.transform.worldToLocalMatrix;
+		var worldToEye = eye.transform.worldToLocalMatrix;
 		Span<Vector3> nearCorners = stackalloc Vector3[8], farCorners = stackalloc Vector3[8];
 		for (int i = 0; i < nearCorners.Length; i++)
 		{
@@ -297,8 +297,8 @@ internal sealed class BlackoutOverlay
 			// Y edge, each 5% past the viewport.
 			var side = i < 4 ? Camera.MonoOrStereoscopicEye.Left : Camera.MonoOrStereoscopicEye.Right;
 			float x = (i & 1) == 0 ? -ViewportOverscan : 1 + ViewportOverscan, y = (i & 2) == 0 ? -ViewportOverscan : 1 + ViewportOverscan;
-			nearCorners[i] = world.MultiplyPoint3x4(eye.ViewportToWorldPoint(new Vector3(x, y, near), side));
-			farCorners[i] = world.MultiplyPoint3x4(eye.ViewportToWorldPoint(new Vector3(x, y, far), side));
+			nearCorners[i] = worldToEye.MultiplyPoint3x4(eye.ViewportToWorldPoint(new Vector3(x, y, near), side));
+			farCorners[i] = worldToEye.MultiplyPoint3x4(eye.ViewportToWorldPoint(new Vector3(x, y, far), side));
 		}
 		return TryFitCorners(nearCorners, farCorners, NearMargin / scaleZ, out extent, out depth);
 	}
