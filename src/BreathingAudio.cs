@@ -12,7 +12,7 @@ internal sealed class BreathingAudio(Action<string> warn)
     private double _nextCycle, _gaspUntil;
     private float _gaspGain;
     private int _seenGasp;
-    private bool _playing, _wasStrained, _resumeGasp, _reportedError;
+    private bool _playing, _wasStrained, _chokeNextGasp, _reportedError;
 
     public bool IsGaspActive(double now) => now < _gaspUntil;
 
@@ -66,7 +66,7 @@ internal sealed class BreathingAudio(Action<string> warn)
         try
         {
             // Leaving strained mode lets the next strong gasp use the choke clip.
-            _resumeGasp |= _wasStrained && !strained;
+            _chokeNextGasp |= _wasStrained && !strained;
             if (strained != _wasStrained)
             {
                 source.Stop();
@@ -84,8 +84,8 @@ internal sealed class BreathingAudio(Action<string> warn)
             if (startedGasp)
             {
                 // The choke variant needs strength of at least 0.68.
-                bool raspyGasp = (sharpGasp || rasp > .54f || _resumeGasp) && gaspStrength >= .68f;
-                if (raspyGasp) _resumeGasp = false;
+                bool raspyGasp = (sharpGasp || rasp > .54f || _chokeNextGasp) && gaspStrength >= .68f;
+                if (raspyGasp) _chokeNextGasp = false;
                 source.Stop();
                 source.pitch = 1;
                 _gaspGain = gaspStrength;
@@ -202,7 +202,7 @@ internal sealed class BreathingAudio(Action<string> warn)
         // an independent coarser stream. Using the same seed would make the
         // jagged onset mathematically proportional to the normal breath.
         uint noise = (uint)(gasp ? 0x5d78_1bc9 : 0x243f_6a88);
-        double a = 0, b = 0, previousHigh = 0;
+        double a = 0, b = 0, smoothedBand = 0;
         for (int i = 0; i < count; i++)
         {
             double t = i / (double)SampleRate;
@@ -217,8 +217,8 @@ internal sealed class BreathingAudio(Action<string> warn)
             // opens during the attack and for gasps.
             a += (white - a) * (.20 + .16 * attack + (gasp ? .12 : 0));
             b += (white - b) * .018;
-            previousHigh += ((a - b) - previousHigh) * .081;
-            double air = (a - b) * .65 + previousHigh * .35;
+            smoothedBand += ((a - b) - smoothedBand) * .081;
+            double air = (a - b) * .65 + smoothedBand * .35;
             // A slow tremor keeps the gain between about 0.74 and 1.0.
             double phonation = .87 + .09 * Math.Sin(2 * Math.PI * 8.3 * t) +
                                .04 * Math.Sin(2 * Math.PI * 15.7 * t);

@@ -171,7 +171,7 @@ internal sealed partial class HeartbeatAudio
         if (t <= 0 || t >= BeatSeconds) return 0;
         // Fades out over the last 45 ms, starting at .315 s.
         return (float)(Math.Clamp((BeatSeconds - t) / .045, 0, 1) *
-            (.71 * Thump(t, 49, 70, .041) + .49 * Thump(t - .145, 56, 75, .032)));
+            (.71 * Thump(t, 49, 70, .041) + .49 * Thump(t - HeartbeatClock.DubOffset, 56, 75, .032)));
     }
 
     private static double Thump(double t, double low, double high, double decay)

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace ImpactBlackout;
 
@@ -13,7 +12,7 @@ internal static class UnityLifetime
         {
             // Short-circuit order matters: the reference null test and WasCollected run first, so
             // Unity's overloaded != only sees uncollected wrappers.
-            return obj is not null && !((Il2CppObjectBase)obj).WasCollected && obj != null;
+            return obj is not null && !obj.WasCollected && obj != null;
         }
         catch (Exception ex) when (IsNativeError(ex))
         {
