@@ -26,7 +26,7 @@ namespace ImpactBlackout
 
         internal float Lost { get; private set; } // share of the blood withdrawn, 1 = gone
         internal float Rate => minor + arterial;  // losing per second right now
-        internal bool Arterial => arterial > Refill;
+        internal bool Arterial => arterial > 0.002f;
         internal bool Active => Rate > 0.0005f || Lost > 0.001f;
 
         internal void Clear() => this = default;

@@ -179,7 +179,7 @@ namespace ImpactBlackout
             if (!started) this = new Circulation { quiet = Calm, started = true };
             if (!(dt > 0f)) return HeartEvent.None;
             // Each tick advances the clocks by at most 0.1 seconds.
-            dt = MathF.Min(dt, SpreadRestartChance);
+            dt = MathF.Min(dt, 0.1f);
 
             if (Stage == Pulse.Normal)
             {
@@ -368,7 +368,7 @@ namespace ImpactBlackout
             Pulse.Fainted or Pulse.Dying => 1f,
             Pulse.Arrest => 0.6f + 0.4f * Ramp(8f),
             Pulse.Waking => 1f - Ramp(WakingSeconds),
-            Pulse.Angina => RestedArrestChance,
+            Pulse.Angina => 0.2f,
             _ => 0f
         };
 

@@ -87,10 +87,10 @@ namespace ImpactBlackout
             if (!float.IsFinite(effort)) effort = 0f;
             effort = Math.Clamp(effort, 0f, 1f);
 
-            float rate = effort > Level ? RiseSeconds : FallSeconds;
+            float lag = effort > Level ? RiseSeconds : FallSeconds;
             // Level moves a fraction of the remaining gap each tick, rising faster than it falls.
             // From 0 at full effort, a 0.1-second tick adds 1 − e^−0.005 ≈ 0.005.
-            Level += (effort - Level) * (1f - MathF.Exp(-dt / rate));
+            Level += (effort - Level) * (1f - MathF.Exp(-dt / lag));
 
             quiet = MathF.Max(0f, quiet - dt);
             // At or below a level of 0.45 there is no roll at all.

@@ -43,9 +43,9 @@ namespace ImpactBlackout
             if (rng.Next() >= chance) return 0;
 
             var arms = rng.Next() < 0.5f ? Left : Right;
-            // The GripSeconds value 0.6 serves here as a force threshold. For example, force 0.8
+            // A force of 0.6 or more may break both arms. For example, force 0.8
             // gives a 0.3 chance of both arms.
-            if (force >= GripSeconds && rng.Next() < (force - GripSeconds) * 1.5f) arms = Both;
+            if (force >= 0.6f && rng.Next() < (force - 0.6f) * 1.5f) arms = Both;
             return Set(arms);
         }
 
@@ -65,11 +65,11 @@ namespace ImpactBlackout
         {
             if (!(dt > 0f) || !Any) return 0;
             dt = MathF.Min(dt, 0.1f);
-            var hit = 0;
+            var healed = 0;
             // The clock is set to exactly 0 so the arm reads as healed and is reported only once.
-            if (left > 0f && (left -= dt) <= 0f) { left = 0f; hit |= Left; }
-            if (right > 0f && (right -= dt) <= 0f) { right = 0f; hit |= Right; }
-            return hit;
+            if (left > 0f && (left -= dt) <= 0f) { left = 0f; healed |= Left; }
+            if (right > 0f && (right -= dt) <= 0f) { right = 0f; healed |= Right; }
+            return healed;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace ImpactBlackout
         /// female player with half her blood lost gets 0.36 × 3 = 1.08, which clamps to 0.9.
         /// </summary>
         internal static float Chance(bool female, float bloodLost)
-            => Math.Clamp((female ? FemaleChance : MaleChance) * (1f + 4f * Clean(bloodLost)), 0f, HighShare);
+            => Math.Clamp((female ? FemaleChance : MaleChance) * (1f + 4f * Clean(bloodLost)), 0f, 0.9f);
 
         /// <summary>
         /// For example, 0.25 of blood lost gives 0.1 × 2 = 0.2.

@@ -35,9 +35,8 @@ internal static class Hooks
         var rig = typeof(RigManager);
         // A prefix, so the mod sees each FixedUpdate before the game's own code; contacts reports
         // whether it was installed.
-        var note = Add(harmony, log, rig, "FixedUpdate", nameof(BeforeFixed), null);
+        contacts = Add(harmony, log, rig, "FixedUpdate", nameof(BeforeFixed), null);
         Add(harmony, log, rig, "InternalTeleport", nameof(Teleporting), null);
-        contacts = note;
 
         var crablet = typeof(BehaviourCrablet);
         var pinned = Add(harmony, log, crablet, "TransitionJointToEngaged", null, nameof(Crablet));

@@ -74,14 +74,14 @@ namespace ImpactBlackout
         }
 
         /// <summary>
-        /// Herniating starts at 0.55 and adds Chance times progress, so at a progress of one it
+        /// Herniating starts at 0.55 and adds 0.45 times progress, so at a progress of one it
         /// reaches 1 and meets the Final stage's full darkness.
         /// </summary>
         internal float Darkness => Stage switch
         {
             Collapse.Down or Collapse.Final => 1f,
             Collapse.Lucid => 0.55f,
-            Collapse.Herniating => 0.55f + Chance * Progress,
+            Collapse.Herniating => 0.55f + 0.45f * Progress,
             _ => 0f
         };
 

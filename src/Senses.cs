@@ -120,15 +120,15 @@ namespace ImpactBlackout
 
             // Ring is clamped to 0–1 again after each of the three merges.
             o.Ring = System.Math.Clamp(Max(c.Vignette, 0.3f * a.Level, b.Floor + 0.5f * brain), 0f, 1f);
-            o.Ring = System.Math.Clamp(Max(o.Ring, Concussion.Smooth((w.Debt - VeilAlpha) / 0.5f), s.Ring), 0f, 1f);
+            o.Ring = System.Math.Clamp(Max(o.Ring, Concussion.Smooth((w.Debt - 0.35f) / 0.5f), s.Ring), 0f, 1f);
             o.Ring = System.Math.Clamp(Max(o.Ring, 0.8f * vomit, Max(h.Ring, k.Ring, t.Ring)), 0f, 1f);
 
             // The argument is 0 at 45% health and 1 at 10% health; negative health counts as 0.
-            var scare = Concussion.Smooth((0.45f - MathF.Max(0f, health)) / VeilAlpha);
+            var scare = Concussion.Smooth((0.45f - MathF.Max(0f, health)) / 0.35f);
             // Any bleeding above 0.0005 per second puts the edge at 0.35 or more. For example, an
             // arterial rate of 0.022 gives 0.35 + 0.55 = 0.9.
             o.Edge = System.Math.Clamp(
-                Max(scare, bleed.Rate > 0.0005f ? VeilAlpha + 25f * bleed.Rate : 0f,
+                Max(scare, bleed.Rate > 0.0005f ? 0.35f + 25f * bleed.Rate : 0f,
                     Max(vomit, h.Pain, k.Headache)),
                 0f, 1f);
 
@@ -136,7 +136,7 @@ namespace ImpactBlackout
             o.HalfLeft = k.Left;
 
             o.Muffle = System.Math.Clamp(Max(c.Muffle, 0.55f * w.Cover, 0.7f * w.Debt), 0f, 1f);
-            o.Muffle = System.Math.Clamp(Max(o.Muffle, s.Muffle, Max(PainAlpha * brain, h.Muffle, System.MathF.Max(k.Muffle, t.Muffle))), 0f, 1f);
+            o.Muffle = System.Math.Clamp(Max(o.Muffle, s.Muffle, Max(0.4f * brain, h.Muffle, System.MathF.Max(k.Muffle, t.Muffle))), 0f, 1f);
 
             o.Tinnitus = System.Math.Clamp(Max(a.Ringing, b.Ringing + 0.5f * brain, Max(s.Tinnitus, h.Tinnitus, System.MathF.Max(k.Tinnitus, t.Tinnitus))), 0f, 1f);
 
@@ -149,7 +149,7 @@ namespace ImpactBlackout
                 return o;
             }
             if (h.OwnsHeart && !s.Active) { o.HeartBpm = h.HeartBpm; o.HeartGain = o.HeartBpm > 0f ? h.Stage == Pulse.Angina ? 1f : 0.7f : 0f; return o; }
-            if (s.Active) { o.HeartBpm = s.HeartBpm; o.HeartGain = o.HeartBpm > 0f ? FleshAlpha : 0f; return o; }
+            if (s.Active) { o.HeartBpm = s.HeartBpm; o.HeartGain = o.HeartBpm > 0f ? 0.9f : 0f; return o; }
 
             // With no owner the pulse is the highest of the airway, low-health, blood-loss,
             // blackout and spells values. For example, health 0.1 gives 90 + 120 × 0.25 = 120.

@@ -157,8 +157,8 @@ namespace ImpactBlackout
         private void Settle()
         {
             bool left = Left;
-            // Keeps the side and sets quiet to IschemicSeconds, 300 seconds, before the next roll.
-            this = new Stroke { quiet = IschemicSeconds, started = true, Left = left };
+            // Keeps the side and sets quiet to Cooldown, 300 seconds, before the next roll.
+            this = new Stroke { quiet = Cooldown, started = true, Left = left };
         }
 
         // One until the last `tail` seconds of `total`, then fading to nothing.

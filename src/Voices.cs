@@ -29,7 +29,7 @@ internal sealed class Voices
     /// <summary>
     /// Room for four sets; the slots of unvoiced cues in sets 1 to 3 stay empty.
     /// </summary>
-    private readonly AudioClip[] clips = new AudioClip[CueCount * 4];
+    private readonly AudioClip[] clips = new AudioClip[CueCount * Speaker.Sets];
 
     private GameObject host;
     private AudioSource ring, shot;
@@ -98,7 +98,7 @@ internal sealed class Voices
     internal bool Bind(Camera camera, int voiceSet)
     {
         // A set outside 0 to 3 falls back to set 0.
-        if (voiceSet < 0 || voiceSet >= 4) voiceSet = 0;
+        if (voiceSet < 0 || voiceSet >= Speaker.Sets) voiceSet = 0;
         // Reuses the host only for the same set and the same camera, compared by native pointer.
         if (Bound && voiceSet == set && Native.Live(camera)
             && host.transform.parent != null
@@ -138,7 +138,7 @@ internal sealed class Voices
         if (!Bound) return;
 
         // For example, tinnitus 0.5 at a ring level of 1 gives 0.10 × 0.5 = 0.05.
-        var gain = TinnitusGain * Math.Clamp(tinnitus, 0f, 1f) * (float)Mix.Level(Channel.Ring);
+        var gain = TinnitusGain * Math.Clamp(tinnitus, 0f, 1f) * Mix.Level(Channel.Ring);
         if (gain > 0.002f)
         {
             // The volume is only written on a real change.
