@@ -295,13 +295,13 @@ internal sealed class BlackoutController
     {
         var targetSeverity = Mathf.Lerp(.24f, 1, _severity);
         var forward = Ramp(time, .66f, 1);
-        var seatedCollapse = .38f * Ramp(time, 0, .52f);
-        var clarityLoss = Ramp(time, .1f, .98f);
+        var earlyBlack = .38f * Ramp(time, 0, .52f);
+        var narrowing = Ramp(time, .1f, .98f);
         var motion = Ramp(time, 0, .9f);
         return new BlackoutFrame(
-            Mathf.Lerp(seatedCollapse, 1, forward) * targetSeverity * maxAlpha,
+            Mathf.Lerp(earlyBlack, 1, forward) * targetSeverity * maxAlpha,
             .4f * (1 - forward), Ramp(time, .12f, .78f) * targetSeverity * maxAlpha,
-            Mathf.Lerp(1.65f, .022f, clarityLoss), Mathf.Lerp(1, 1 - .945f * targetSeverity, motion), .68f * targetSeverity * Ramp(time, .22f, .98f),
+            Mathf.Lerp(BlackoutFrame.OpenRadius, BlackoutFrame.PinholeRadius, narrowing), Mathf.Lerp(1, 1 - .945f * targetSeverity, motion), .68f * targetSeverity * Ramp(time, .22f, .98f),
             1, targetSeverity * motion,
             Mathf.Lerp(85, 155, motion),
             forward * .85f) { PulseThrob = targetSeverity * motion };
@@ -311,7 +311,7 @@ internal sealed class BlackoutController
     {
         var targetSeverity = Mathf.Lerp(.24f, 1, _severity);
         var relax = Ramp(seconds, 0, .58f);
-        return new BlackoutFrame(targetSeverity * maxAlpha, 0, targetSeverity * maxAlpha, .022f, 1 - .945f * targetSeverity,
+        return new BlackoutFrame(targetSeverity * maxAlpha, 0, targetSeverity * maxAlpha, BlackoutFrame.PinholeRadius, 1 - .945f * targetSeverity,
             targetSeverity * Mathf.Lerp(.68f, .19f, relax), 1, targetSeverity * Mathf.Lerp(1, .62f, relax),
             Mathf.Lerp(155, 60, relax), Mathf.Lerp(.85f, 1, relax));
     }
@@ -328,7 +328,7 @@ internal sealed class BlackoutController
             _lockedSeconds = Stage == BlackoutStage.BreathHeld ? _lockedSeconds + delta : 0;
             Stage = BlackoutStage.BreathHeld;
             var locked = Ramp(_lockedSeconds, 0, .75f);
-            Frame = new BlackoutFrame(1, 0, 1, .022f, .045f, Mathf.Lerp(.76f, .19f, locked), 1, Mathf.Lerp(1, .66f, locked), Mathf.Lerp(rate - spread, 60, locked), Mathf.Lerp(.85f, 1, locked));
+            Frame = new BlackoutFrame(1, 0, 1, BlackoutFrame.PinholeRadius, .045f, Mathf.Lerp(.76f, .19f, locked), 1, Mathf.Lerp(1, .66f, locked), Mathf.Lerp(rate - spread, 60, locked), Mathf.Lerp(.85f, 1, locked));
             return;
         }
 
@@ -336,10 +336,10 @@ internal sealed class BlackoutController
         var deficit = _breathDeficit;
         var baseSeverity = .43f * Ramp(deficit, .35f, .79f);
         var relapse = Ramp(deficit, .9f, 1);
-        var appearsAt = Ramp(deficit, .35f, .88f);
-        var stage = Mathf.Lerp(baseSeverity, 1, relapse);
-        Frame = new BlackoutFrame(stage, .39f * (1 - relapse), appearsAt,
-            Mathf.Lerp(1.65f, .022f, Ramp(deficit, .35f, .995f)),
+        var tunnel = Ramp(deficit, .35f, .88f);
+        var black = Mathf.Lerp(baseSeverity, 1, relapse);
+        Frame = new BlackoutFrame(black, .39f * (1 - relapse), tunnel,
+            Mathf.Lerp(BlackoutFrame.OpenRadius, BlackoutFrame.PinholeRadius, Ramp(deficit, .35f, .995f)),
             1 - .17f * Ramp(deficit, .04f, .35f) - .785f * Ramp(deficit, .29f, 1),
             .76f * Ramp(deficit, .35f, 1), 1, Ramp(deficit, 0, 1),
             Mathf.Lerp(82, rate, Ramp(deficit, .08f, .6f)) - spread * Ramp(deficit, .64f, 1),
@@ -350,42 +350,42 @@ internal sealed class BlackoutController
     {
         var first = .47f * Ramp(progress, .18f, .86f);
         var second = Ramp(progress, .78f, 1);
-        var gyroscopicNausea = Ramp(progress, 0, .55f);
+        var distress = Ramp(progress, 0, .55f);
         return new BlackoutFrame(Mathf.Lerp(first, 1, second), .39f * (1 - second), Ramp(progress, .27f, .87f),
-            Mathf.Lerp(1.65f, .022f, Ramp(progress, .31f, .98f)), Mathf.Lerp(1, .065f, Ramp(progress, .19f, 1)),
+            Mathf.Lerp(BlackoutFrame.OpenRadius, BlackoutFrame.PinholeRadius, Ramp(progress, .31f, .98f)), Mathf.Lerp(1, .065f, Ramp(progress, .19f, 1)),
             .69f * Ramp(progress, .48f, 1), 1, Ramp(progress, 0, .63f),
-            Mathf.Lerp(78, 112, gyroscopicNausea) - 57 * Ramp(progress, .7f, 1), second)
+            Mathf.Lerp(78, 112, distress) - 57 * Ramp(progress, .7f, 1), second)
         {
-            PulseThrob = gyroscopicNausea * (1 - second),
-            BreathingGain = .29f * gyroscopicNausea * (1 - second),
-            BreathingRate = Mathf.Lerp(16, 26, gyroscopicNausea)
+            PulseThrob = distress * (1 - second),
+            BreathingGain = .29f * distress * (1 - second),
+            BreathingRate = Mathf.Lerp(16, 26, distress)
         };
     }
 
     private static BlackoutFrame FaintHold(float seconds)
     {
         var relax = Ramp(seconds, 0, 1);
-        return new BlackoutFrame(1, 0, 1, .022f, .065f, Mathf.Lerp(.69f, .16f, relax), 1, Mathf.Lerp(1, .51f, relax), 55, 1);
+        return new BlackoutFrame(1, 0, 1, BlackoutFrame.PinholeRadius, .065f, Mathf.Lerp(.69f, .16f, relax), 1, Mathf.Lerp(1, .51f, relax), 55, 1);
     }
 
     private static BlackoutFrame HeadRush(float seconds, float intensity, PhysiologySample physiology)
     {
         var envelope = Ramp(seconds, 7, 10) * (1 - Ramp(seconds, 10, 24)) * intensity;
-        var life = Ramp(seconds, 0, 12) * (1 - Ramp(seconds, 12, 27)) * intensity;
-        return new BlackoutFrame(.39f * envelope, .42f, .54f * envelope, Mathf.Lerp(1.65f, .61f, envelope),
-            1 - .43f * envelope, .2f * envelope, 1, .74f * life, 72 + 38 * life, .3f * envelope)
-        { PulseThrob = life, BreathingGain = .24f * life + .28f * physiology.Fatigue, BreathingRate = 16 + 11 * life + 12 * physiology.Effort };
+        var pulse = Ramp(seconds, 0, 12) * (1 - Ramp(seconds, 12, 27)) * intensity;
+        return new BlackoutFrame(.39f * envelope, .42f, .54f * envelope, Mathf.Lerp(BlackoutFrame.OpenRadius, .61f, envelope),
+            1 - .43f * envelope, .2f * envelope, 1, .74f * pulse, 72 + 38 * pulse, .3f * envelope)
+        { PulseThrob = pulse, BreathingGain = .24f * pulse + .28f * physiology.Fatigue, BreathingRate = 16 + 11 * pulse + 12 * physiology.Effort };
     }
 
-    private static BlackoutFrame Exertion(PhysiologySample motion, float blend)
+    private static BlackoutFrame Exertion(PhysiologySample physiology, float blend)
     {
-        var fatigue = motion.Fatigue * blend;
-        var effort = motion.Effort * blend;
-        var arousal = motion.Arousal * blend;
+        var fatigue = physiology.Fatigue * blend;
+        var effort = physiology.Effort * blend;
+        var arousal = physiology.Arousal * blend;
         var tunnel = .26f * Ramp(fatigue, .45f, 1);
         var frame = BlackoutFrame.Clear;
         frame.TunnelAlpha = tunnel;
-        frame.TunnelRadius = Mathf.Lerp(1.65f, .98f, fatigue);
+        frame.TunnelRadius = Mathf.Lerp(BlackoutFrame.OpenRadius, .98f, fatigue);
         frame.HeartBpm = 70 + 48 * effort + 39 * fatigue;
         frame.HeartGain = .65f * Ramp(arousal, .06f, .88f);
         frame.PulseThrob = arousal;
@@ -473,7 +473,7 @@ internal sealed class BlackoutController
             var gray = alpha > 0 ? (baseBlack * o.VeilGray + (1 - baseBlack) * veil * .48f) / alpha : 0;
             var gasp = _fullRecovery ? 43 * _recoveryStrength * Blink(progress, .26f, .5f) : 0;
             Frame = new BlackoutFrame(alpha, gray, o.TunnelAlpha * (1 - Ramp(progress, .47f, 1)),
-                Mathf.Lerp(o.TunnelRadius, 1.65f, Ramp(progress, 0, .9f)), Mathf.Lerp(o.GameClarity, 1, Ramp(progress, 0, 1)), 0, 1,
+                Mathf.Lerp(o.TunnelRadius, BlackoutFrame.OpenRadius, Ramp(progress, 0, .9f)), Mathf.Lerp(o.GameClarity, 1, Ramp(progress, 0, 1)), 0, 1,
                 o.HeartGain * (1 - Ramp(progress, .16f, 1)), Mathf.Lerp(o.HeartBpm, 70, Ramp(progress, 0, 1)) + gasp,
                 o.HeartMuffle * (1 - Ramp(progress, 0, .7f)))
             {

@@ -145,15 +145,15 @@ public sealed class Main : MelonMod
             // allowColdFallback.
             bool start = _detector.TrySample(dt, _preferences.MinImpactG, _preferences.SevereImpactG,
                 allowColdFallback, out float sampledSeverity, !limp);
-            ImpactEvidence event_ = _detector.LastEvidence;
+            ImpactEvidence evidence = _detector.LastEvidence;
             // Only evidence with a zone or a major chest, frontal or head value reaches the trauma
             // model.
-            if (event_.Zones != InjuryZone.None || event_.MajorChest > 0f || event_.MajorFrontal > 0f || event_.CatastrophicHead > 0f)
-                _trauma.Impact(event_, _preferences, motion.Effort);
+            if (evidence.Zones != InjuryZone.None || evidence.MajorChest > 0f || evidence.MajorFrontal > 0f || evidence.CatastrophicHead > 0f)
+                _trauma.Impact(evidence, _preferences, motion.Effort);
             // Landings are skipped on a discontinuous step and while limp.
             if (!limp && !_detector.DiscontinuousThisStep && motion.Landing.Landed)
             {
-                InjuryZone z = event_.Zones;
+                InjuryZone z = evidence.Zones;
                 // The leg argument is -1 for a left-leg zone, +1 for right and 0 otherwise. Left
                 // wins when both are set.
                 float leg = (z & InjuryZone.LeftLeg) != 0 ? -1f : (z & InjuryZone.RightLeg) != 0 ? 1f : 0f;
@@ -324,10 +324,10 @@ public sealed class Main : MelonMod
                 BreathingGain = wake.WaitingForGasp ? 0f : frame.BreathingGain,
             };
         }
-        float sharedTrauma = PresentAudio(now, frame, traumaFrame, wake);
-        if (_preferences.PanicPulseThrob && frame.BlackAlpha < 1f && frame.PulseThrob > 0f && sharedTrauma > 0f)
+        float beatEnvelope = PresentAudio(now, frame, traumaFrame, wake);
+        if (_preferences.PanicPulseThrob && frame.BlackAlpha < 1f && frame.PulseThrob > 0f && beatEnvelope > 0f)
         {
-            float pulse = sharedTrauma * frame.PulseThrob;
+            float pulse = beatEnvelope * frame.PulseThrob;
             // Each throb adds up to .16 tunnel alpha and pulls the radius toward 1.37 before
             // shrinking it 4.5%. At full pulse a radius of 1.65 becomes about 1.40.
             frame = frame with
@@ -467,10 +467,10 @@ public sealed class Main : MelonMod
             frame.RingPitch);
         // A new gasp is any change in the controller or trauma gasp serial since the last one was
         // consumed.
-        bool controllerCue = _lastControllerGasp != _controller.GaspSerial || _lastTraumaGasp != _trauma.GaspSerial;
+        bool newGasp = _lastControllerGasp != _controller.GaspSerial || _lastTraumaGasp != _trauma.GaspSerial;
         // The cue is consumed every frame, so a cue skipped below is lost, not delayed.
         TraumaCue cue = _trauma.ConsumeCue();
-        if (controllerCue || wake.Gasp)
+        if (newGasp || wake.Gasp)
         {
             // The serials are marked consumed even while the wake waits for its gasp, so a gasp
             // arriving in that window is dropped rather than replayed later.
@@ -488,7 +488,7 @@ public sealed class Main : MelonMod
         // The recovery gasp owns the body's only next breath. Skip a same-frame
         // cough instead of adding it immediately after the gasp.
         if (!wake.WaitingForGasp && (cue is not (TraumaCue.Cough or TraumaCue.WetCough)
-            || !controllerCue && !wake.Gasp && !_breathingAudio!.IsGaspActive(now)))
+            || !newGasp && !wake.Gasp && !_breathingAudio!.IsGaspActive(now)))
             _transients.Play(cue, _preferences);
         // The ear pulse is muted when the view is nearly black (0.96) or the wake awaits its gasp.
         _transients.PresentEarPulse(now, _preferences.EarPulse && frame.BlackAlpha < .96f && !wake.WaitingForGasp
@@ -519,7 +519,7 @@ public sealed class Main : MelonMod
     private BlackoutFrame ComposeFrame(double now, TraumaPresentation injury)
     {
         var controllerFrame = _controller.Frame;
-        float pelvisShock = _preferences.Ribs ? _trauma.Ribs.Shock : 0f;
+        float ribShock = _preferences.Ribs ? _trauma.Ribs.Shock : 0f;
         float absence = _preferences.Brain ? _trauma.Brain.Absence : 0f;
         // Brain trauma starts darkening the view at 0.24 and is full at 0.9. A brain value of 0.57
         // gives 0.5.
@@ -543,37 +543,37 @@ public sealed class Main : MelonMod
         float brainBlink = _preferences.EyelidBlink
             ? traumaBlackout * .37f * Mathf.Pow(Mathf.Max(0f, Mathf.Sin((float)now * 2.62f)), 18f) : 0f;
         float target = Mathf.Max(Mathf.Clamp01(.34f * traumaBlackout + .15f * injury.Blood + .11f * _trauma.Fractures.Drowsy / 13.5f)
-            + drowsyBlink + brainBlink, Mathf.Max(.8f * pelvisShock, .97f * absence));
+            + drowsyBlink + brainBlink, Mathf.Max(.8f * ribShock, .97f * absence));
         // The trauma veil only fills what the controller's black leaves uncovered, so the sum
         // stays at or below 1. Black 0.6 and a target of 0.5 give a feature alpha of 0.2 and a
         // veil of 0.8.
         float featureAlpha = (1f - controllerFrame.BlackAlpha) * Mathf.Clamp01(target);
         float veilAlpha = controllerFrame.BlackAlpha + featureAlpha;
         // Gray is the alpha-weighted mean of the controller gray and the trauma gray, and is 0
-        // with no veil so nothing divides by zero. Pelvic shock above 0.3 pushes the trauma part
+        // with no veil so nothing divides by zero. Rib shock above 0.3 pushes the trauma part
         // near black (.025). Otherwise it runs from .14 to .28 with brain blackout and fades with
         // absence.
         float gray = veilAlpha > 0f ? (controllerFrame.BlackAlpha * controllerFrame.VeilGray + featureAlpha
-            * (pelvisShock > .3f ? .025f : Mathf.Lerp(.14f, .28f, traumaBlackout) * (1f - .85f * absence))) / veilAlpha : 0f;
+            * (ribShock > .3f ? .025f : Mathf.Lerp(.14f, .28f, traumaBlackout) * (1f - .85f * absence))) / veilAlpha : 0f;
         float ring = _preferences.Brain ? _trauma.Brain.PhantomRing : 0f;
         float clarity = 1f - .975f * injury.Malaise;
         bool spasm = _preferences.DiaphragmSpasm && _trauma.Diaphragm.Active;
         // Tunnel radius eases from 1.65 minus twice the tunnel toward 0.21 with sustained G or
-        // pelvic shock; tunnel 0.2 and sustained 0.5 give 0.73. Trauma heart rates at or below 54
+        // rib shock; tunnel 0.2 and sustained 0.5 give 0.73. Trauma heart rates at or below 54
         // bpm leave the controller rate in place. A spasm fixes breathing at 37.
         return controllerFrame with
         {
             BlackAlpha = veilAlpha, VeilGray = gray,
-            TunnelAlpha = Mathf.Max(controllerFrame.TunnelAlpha, Mathf.Max(tunnel, .85f * pelvisShock)),
-            TunnelRadius = Mathf.Min(controllerFrame.TunnelRadius, Mathf.Lerp(1.65f - tunnel * 2f, .21f, Mathf.Max(sustained, pelvisShock))),
+            TunnelAlpha = Mathf.Max(controllerFrame.TunnelAlpha, Mathf.Max(tunnel, .85f * ribShock)),
+            TunnelRadius = Mathf.Min(controllerFrame.TunnelRadius, Mathf.Lerp(BlackoutFrame.OpenRadius - tunnel * 2f, .21f, Mathf.Max(sustained, ribShock))),
             GameClarity = Mathf.Min(controllerFrame.GameClarity, Mathf.Min(clarity, 1f - injury.Shellshock * .97f)),
             RingGain = Mathf.Max(controllerFrame.RingGain, Mathf.Max(injury.Shellshock * .8f, traumaBlackout * (.16f + .72f * ring))),
             HeartBpm = injury.HeartRate > 54f ? injury.HeartRate : controllerFrame.HeartBpm,
             HeartGain = Mathf.Max(controllerFrame.HeartGain, pain * .72f),
             HeartMuffle = Mathf.Max(controllerFrame.HeartMuffle, injury.Malaise * .8f),
-            BreathingGain = spasm ? .34f : Mathf.Max(controllerFrame.BreathingGain, Mathf.Max(injury.Ribs * .89f + .08f * pelvisShock, pain * .55f)),
+            BreathingGain = spasm ? .34f : Mathf.Max(controllerFrame.BreathingGain, Mathf.Max(injury.Ribs * .89f + .08f * ribShock, pain * .55f)),
             BreathingRate = spasm ? 37f : _trauma.Stabilization.Active ? Mathf.Lerp(controllerFrame.BreathingRate, injury.BreathRate, .85f)
-                : Mathf.Max(controllerFrame.BreathingRate, injury.BreathRate + 12f * pelvisShock),
+                : Mathf.Max(controllerFrame.BreathingRate, injury.BreathRate + 12f * ribShock),
             BloodSpatter = _preferences.InternalBleeding ? _trauma.Pulmonary.Spatter : 0f,
             PulseThrob = Mathf.Max(controllerFrame.PulseThrob, pain * .65f),
         };
@@ -1118,17 +1118,17 @@ public sealed class Main : MelonMod
     private EyeCandidate FindEye()
     {
         Camera? inheritedFallback = null;
-        OpenControllerRig? native = Player.ControllerRig;
-        if (UnityLifetime.IsAlive(native))
+        OpenControllerRig? controllerRig = Player.ControllerRig;
+        if (UnityLifetime.IsAlive(controllerRig))
         {
-            Transform? head = native.headset;
+            Transform? head = controllerRig.headset;
             if (UnityLifetime.IsAlive(head))
             {
                 Camera? exact = head.GetComponent<Camera>();
                 if (IsPrimaryHeadsetCamera(exact)) return new EyeCandidate(exact, CanPresent: true);
                 if (IsUsableEye(exact)) inheritedFallback = exact;
             }
-            var roster = native.cameras;
+            var roster = controllerRig.cameras;
             if (roster is not null && !roster.WasCollected)
                 foreach (Camera camera in roster)
                 {
