@@ -13,10 +13,6 @@ namespace ImpactBlackout
     /// </summary>
     internal sealed class ModPreferences
     {
-        /// <summary>
-        /// MinSevereG (10) is also used in seconds: it is the upper bound of FaintHoldDuration and
-        /// SplintTime and the default of PostGroggyRagdollHoldSeconds.
-        /// </summary>
         private const float MinAllowedG = 6f;
         private const float MaxLightG = 80f;
         private const float MinSevereG = 10f;
@@ -180,7 +176,7 @@ namespace ImpactBlackout
             _motorRecovery = category.CreateEntry("PostBlackoutMotorWeakness", true);
             _motorSevere = category.CreateEntry("MotorSeverePhaseSeconds", 65f);
             _motorTotal = category.CreateEntry("MotorTotalRecoverySeconds", 180f);
-            _postGroggyHold = category.CreateEntry("PostGroggyRagdollHoldSeconds", MinSevereG);
+            _postGroggyHold = category.CreateEntry("PostGroggyRagdollHoldSeconds", 10f);
             _brainHandPower = category.CreateEntry("BrainDamageLimitsHandPower", true);
             // Runs after every entry is created, so values loaded out of range are corrected and
             // saved at once.
@@ -212,7 +208,7 @@ namespace ImpactBlackout
         public float HeartbeatVolume => Bounded(_heartbeatVolume.Value, 0.55f, 0f, 1f);
         public bool RandomFaintEnabled => _randomFaint.Value;
         public float FaintIntervalMinutes => Bounded(_faintInterval.Value, 4f, 1f, 15f);
-        public float FaintHoldDuration => Bounded(_faintHold.Value, 3.5f, 1.5f, MinSevereG);
+        public float FaintHoldDuration => Bounded(_faintHold.Value, 3.5f, 1.5f, 10f);
         public bool HeadRushEnabled => _headRush.Value;
         public float HeadRushIntensity => Bounded(_headRushIntensity.Value, 0.65f, 0f, 1f);
         public bool ExertionEnabled => _exertion.Value;
@@ -244,7 +240,7 @@ namespace ImpactBlackout
         public bool Blood => _traumaBlood.Value;
         public bool Stingers => _traumaStingers.Value;
         public bool Bullet => _traumaBullet.Value;
-        public float SplintTime => Bounded(_traumaSplintTime.Value, 3.5f, 1.5f, MinSevereG);
+        public float SplintTime => Bounded(_traumaSplintTime.Value, 3.5f, 1.5f, 10f);
         public bool Brain => _traumaBrain.Value;
         /// <summary>
         /// The default of 6 is also the minimum.
@@ -294,7 +290,7 @@ namespace ImpactBlackout
         /// phase.
         /// </summary>
         public float MotorTotalSeconds => Bounded(_motorTotal.Value, 180f, MotorTotalMinimum, 360f);
-        public float PostGroggyRagdollHoldSeconds => Bounded(_postGroggyHold.Value, MinSevereG, 0f, 20f);
+        public float PostGroggyRagdollHoldSeconds => Bounded(_postGroggyHold.Value, 10f, 0f, 20f);
         public bool BrainLimitsHandPower => _brainHandPower.Value;
         /// <summary>
         /// Keeps the severe threshold at least 1 G above the light threshold and never below 10. A
@@ -372,7 +368,7 @@ namespace ImpactBlackout
             page.CreateFunction("Test Gradual Hypoxia", Accent, testHypoxia);
             AddToggle("Random Fainting Enabled", _randomFaint);
             AddFloat("Avg Faint Interval (Minutes)", _faintInterval, 0.5f, 1f, 15f);
-            AddFloat("Faint Unconscious Duration", _faintHold, 0.5f, 1.5f, MinSevereG);
+            AddFloat("Faint Unconscious Duration", _faintHold, 0.5f, 1.5f, 10f);
             AddToggle("Standing Head Rush Enabled", _headRush);
             AddFloat("Head Rush Intensity", _headRushIntensity, 0.05f, 0f, 1f);
             AddToggle("Exertion Fatigue Enabled", _exertion);
@@ -410,7 +406,7 @@ namespace ImpactBlackout
             AddToggle("Whole-Level Blood Loss & Cold Hand Tremors", _traumaBlood);
             AddToggle("Dead-Arm Nerve Stingers", _traumaStingers);
             AddToggle("Bullet Limb Fractures", _traumaBullet);
-            AddFloat("Field Splint Hold Time", _traumaSplintTime, 0.25f, 1.5f, MinSevereG);
+            AddFloat("Field Splint Hold Time", _traumaSplintTime, 0.25f, 1.5f, 10f);
             target = page.CreatePage("Hazards & Brain Damage", Accent);
             AddToggle("Hypoxic Brain Damage (Whole-Level)", _traumaBrain);
             AddToggle("Brain Damage Limits Hand Power", _brainHandPower);
