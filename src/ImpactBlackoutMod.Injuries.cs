@@ -1,6 +1,6 @@
 /*
- * Handles the body's injuries: damage from the game's hook and from health polling, falls of
- * hand-made harm, broken arms, hidden internal bleeding, cysts, head rushes, panic and crablets on
+ * Handles the body's injuries: damage from the game's hook and from health polling, the mod's own
+ * harm, broken arms, hidden internal bleeding, cysts, head rushes, panic and crablets on
  * the face. Both damage paths meet in Wounded. Wounded raises pain, splashes blood, starts
  * bleeding, rolls for bone and organ trauma, plays a voice cue and feeds the shock that becomes
  * the next jolt. Harm is the single way the mod hurts the player itself. It sets selfHarm while
@@ -24,12 +24,12 @@ public sealed partial class ImpactBlackoutMod
         }
 
         // Bit 1 is the left arm and bit 2 the right, as Arms shows. One side is picked 50/50.
-        int bits = fractures.Set(rng.Next() < 0.5f ? 1 : 2);
+        int bits = fractures.Set(rng.Next() < 0.5f ? Fractures.Left : Fractures.Right);
         // If the chosen arm gives no new bits, both arms are tried, so the test still breaks
         // something when one side is already broken.
         if (bits == 0)
         {
-            bits = fractures.Set(3);
+            bits = fractures.Set(Fractures.Both);
         }
 
         if (bits != 0)
@@ -83,7 +83,7 @@ public sealed partial class ImpactBlackoutMod
 
         // When the body is female, 60% of forced attacks are the atypical kind. Otherwise the
         // attack is never atypical.
-        circulation.Force(Pulse.Angina, settings.Profile.FemaleBody && rng.Next() < 0.6f);
+        circulation.Force(Pulse.Angina, settings.Profile.FemaleBody && rng.Next() < Circulation.AtypicalChance);
         OnHeart(HeartEvent.Attack);
     }
 
@@ -242,7 +242,7 @@ public sealed partial class ImpactBlackoutMod
         rig = null;
         // Crablets held on the old avatar no longer apply. nextBind = 0 makes Rebind run on the
         // next update.
-        Array.Clear((Array)crablets);
+        Array.Clear(crablets);
         nextBind = 0;
         Quiet(Grace.Avatar, now);
     }
@@ -538,14 +538,14 @@ public sealed partial class ImpactBlackoutMod
         }
 
         // The side is picked 50/50, and one burst in three is severe.
-        cyst.Burst(rng.Next() < 0.5f, rng.Next() < 1f / 3f, ref rng);
+        cyst.Burst(rng.Next() < 0.5f, rng.Next() < Cyst.SevereChance, ref rng);
         OnCyst(CystEvent.Burst);
     }
 
     /// <summary>
     /// Bits 3, 1 and any other value map to both, left and right.
     /// </summary>
-    private static string Arms(int bits) => bits == 3 ? "Both arms are" : bits == 1 ? "Your left arm is" : "Your right arm is";
+    private static string Arms(int bits) => bits == Fractures.Both ? "Both arms are" : bits == Fractures.Left ? "Your left arm is" : "Your right arm is";
 
     private void ArmsBroke(int bits)
     {
@@ -556,8 +556,8 @@ public sealed partial class ImpactBlackoutMod
         Say(Cue.Cry, 1f);
 
         // Each broken side lets go on its own.
-        if ((bits & 1) != 0) { GiveWay(true); }
-        if ((bits & 2) != 0) { GiveWay(false); }
+        if ((bits & Fractures.Left) != 0) { GiveWay(true); }
+        if ((bits & Fractures.Right) != 0) { GiveWay(false); }
     }
 
     // Makes the hand let go, for a broken arm or a stroke's paralysis.
@@ -583,7 +583,7 @@ public sealed partial class ImpactBlackoutMod
     /// <summary>
     /// Bit values map the same way as Arms.
     /// </summary>
-    private void Knitted(int bits) => LoggerInstance.Msg((bits == 3 ? "Both arms have" : bits == 1 ? "Your left arm has" : "Your right arm has") + " healed.");
+    private void Knitted(int bits) => LoggerInstance.Msg((bits == Fractures.Both ? "Both arms have" : bits == Fractures.Left ? "Your left arm has" : "Your right arm has") + " healed.");
 
     private void OnRupture(Inside e)
     {

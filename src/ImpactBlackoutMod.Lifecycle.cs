@@ -427,7 +427,7 @@ public sealed partial class ImpactBlackoutMod : MelonMod
             switch (collapse.Tick(dt))
             {
                 case Swelling.Kill:
-                    Herniate();
+                    Kill();
                     break;
                 case Swelling.Survived:
                     Survive();
@@ -601,12 +601,12 @@ public sealed partial class ImpactBlackoutMod : MelonMod
         {
             // The stroke tick may start a new stroke only when the player is bound and none of
             // these other states hold.
-            bool likelyOpen = concussion.Phase == Phase.Blackout || airway.Out || collapse.Active || injury.Seizing || circulation.Active;
+            bool busy = concussion.Phase == Phase.Blackout || airway.Out || collapse.Active || injury.Seizing || circulation.Active;
             float displayed;
             LocalRig? local = rig;
             displayed = local is not null && local.Alive ? local.HealthFraction : 1f;
             float shockStress = Circulation.Stress(bleeding.Lost, displayed, airway.Debt, injury.Grade, aftermath.Active);
-            StrokeEvent strokeEvent = stroke.Tick(dt, shockStress, !likelyOpen && rig is not null, ref rng);
+            StrokeEvent strokeEvent = stroke.Tick(dt, shockStress, !busy && rig is not null, ref rng);
             if (strokeEvent != default)
             {
                 OnStroke(strokeEvent);
@@ -1066,8 +1066,8 @@ public sealed partial class ImpactBlackoutMod : MelonMod
     private void Concussed(Outcome outcome, float severity, bool head)
     {
         Profile profile = settings.Profile;
-        // The second-impact roll uses the non-short-circuit &, so its random draw is taken even
-        // when the head was not struck.
+        // The second-impact roll is evaluated before head is checked, so its random draw is taken
+        // even when the head was not struck.
         bool collapses = SecondImpact.Triggers(profile.SecondImpact, outcome, in aftermath, rng.Next()) & head;
         // The seizure draw is taken before the aftermath starts, so both random draws happen every
         // time.
@@ -1216,7 +1216,7 @@ public sealed partial class ImpactBlackoutMod : MelonMod
         collapse.Begin();
     }
 
-    private void Herniate()
+    private void Kill()
     {
         LocalRig? local = rig;
         if (local is null || !local.Alive)
@@ -1286,7 +1286,7 @@ public sealed partial class ImpactBlackoutMod : MelonMod
     {
         Retire();
         // Error pauses are lifted on a new level, so every area starts at once.
-        Array.Clear((Array)pausedUntil);
+        Array.Clear(pausedUntil);
         dead = false;
         levelOpen = true;
     }

@@ -50,7 +50,7 @@ public sealed partial class ImpactBlackoutMod
 
         if (!p.Crablet)
         {
-            Array.Clear((Array)crablets);
+            Array.Clear(crablets);
         }
 
         if (!p.SecondImpact)
@@ -225,7 +225,7 @@ public sealed partial class ImpactBlackoutMod
         fall.Reset();
 
         shock.Reset();
-        Array.Clear((Array)crablets);
+        Array.Clear(crablets);
         pain = pending = 0f;
         bledOutAt = 0;
         // killing is reset too, in case a lethal hurt was cut short.
@@ -277,8 +277,8 @@ public sealed partial class ImpactBlackoutMod
     {
         rig = null;
         leftGun = rightGun = null;
-        Array.Clear((Array)crablets);
-        Array.Clear((Array)refused);
+        Array.Clear(crablets);
+        Array.Clear(refused);
         shock.Reset();
         // dead is cleared with the rig, so a fresh bind starts sensing at once.
         dead = seated = teleportSeen = false;

@@ -52,7 +52,7 @@ public sealed partial class ImpactBlackoutMod
                 break;
             case StrokeEvent.Fatal:
                 LoggerInstance.Msg("Died of a brain bleed.");
-                Herniate();
+                Kill();
                 break;
             case StrokeEvent.Survived:
                 LoggerInstance.Msg("Survived the brain bleed. The paralysis will take five minutes to pass.");

@@ -3,7 +3,7 @@
  * from the circulation's tick in Advance, and the menu triggers call this directly. Several
  * branches read the circulation's current kind, such as a tear or an atypical attack, to pick
  * their words, and the tear branches tell the exertion state that the tear has healed. Blackout, a
- * spread tear and arrest make the hands drop through Unconscious. Fatal kills through Herniate,
+ * spread tear and arrest make the hands drop through Unconscious. Fatal ends in Kill,
  * and Survived leaves brain damage and a fresh concussion.
  */
 using Il2CppSLZ.Bonelab;
@@ -96,10 +96,10 @@ public sealed partial class ImpactBlackoutMod
                 }
                 break;
             case HeartEvent.Fatal:
-                // The message depends on the cause. Herniate then deals the lethal hurt with
+                // The message depends on the cause. Kill then deals the lethal hurt with
                 // killing set, so the hurt does not come back as a new wound.
                 LoggerInstance.Msg(circulation.FromTear ? "Died of a torn heart artery." : "Died of cardiac arrest.");
-                Herniate();
+                Kill();
                 break;
             case HeartEvent.Survived:
                 if (circulation.FromTear)
